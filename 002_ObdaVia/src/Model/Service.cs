@@ -1,0 +1,17 @@
+using GalaSoft.MvvmLight;
+using TELSALIA.Utilities;
+using Newtonsoft.Json;
+using System.Windows;
+using ObdaVia.Observables;
+
+namespace ObdaVia.Model
+{
+    /// <summary>
+    /// Plain id/value pair.
+    /// </summary>
+    public class Service
+    {
+        public string Id { get; set; }
+        public string Value { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+using GalaSoft.MvvmLight;
+using ObdaVia.Model;
+using ObdaVia.View.Converter;
+
+namespace ObdaVia.ViewModel
+{
+    /// <summary>
+    /// A simple view model without any logic that just present information to the user.
+    /// </summary>
+    public class InfoViewModel : MessageViewModel
+    {
+        /// <summary>
+        /// This constructor initializes a new <see cref="InfoViewModel"/> instance.
+        /// </summary>
+        public InfoViewModel()
+		{
+        }
+    }
+}
