@@ -1,0 +1,119 @@
+// Stand-in for Silverlight's storyboards: Begin completes at once through the dispatcher, applying the
+// final key-frame values, then raises Completed (Windows Phone runtime stand-in).
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows.Data;
+
+namespace System.Windows.Media.Animation
+{
+    public struct KeyTime
+    {
+        public KeyTime(TimeSpan timeSpan) { TimeSpan = timeSpan; }
+        public TimeSpan TimeSpan { get; private set; }
+        public static KeyTime FromTimeSpan(TimeSpan timeSpan) { return new KeyTime(timeSpan); }
+    }
+
+    public enum FillBehavior { HoldEnd, Stop }
+    public enum ClockState { Active, Filling, Stopped }
+
+    public abstract class Timeline : DependencyObject
+    {
+        public Duration Duration { get; set; }
+        public TimeSpan? BeginTime { get; set; }
+        public bool AutoReverse { get; set; }
+        public FillBehavior FillBehavior { get; set; }
+        public event EventHandler Completed;
+        internal void RaiseCompleted() { Completed?.Invoke(this, EventArgs.Empty); }
+
+        /// <summary>The value the timeline leaves on its target, or UnsetValue.</summary>
+        internal virtual object FinalValue { get { return DependencyProperty.UnsetValue; } }
+    }
+
+    public class EasingFunctionBase { }
+    public class ExponentialEase : EasingFunctionBase { public double Exponent { get; set; } }
+    public class CubicEase : EasingFunctionBase { }
+
+    public class DoubleAnimation : Timeline
+    {
+        public double? From { get; set; }
+        public double? To { get; set; }
+        public EasingFunctionBase EasingFunction { get; set; }
+        internal override object FinalValue { get { return To.HasValue ? (object)To.Value : DependencyProperty.UnsetValue; } }
+    }
+
+    public abstract class DoubleKeyFrame : DependencyObject { public double Value { get; set; } public KeyTime KeyTime { get; set; } }
+    public class EasingDoubleKeyFrame : DoubleKeyFrame { public EasingFunctionBase EasingFunction { get; set; } }
+    public class LinearDoubleKeyFrame : DoubleKeyFrame { }
+    public class DiscreteDoubleKeyFrame : DoubleKeyFrame { }
+    public class SplineDoubleKeyFrame : DoubleKeyFrame { }
+
+    public class DoubleAnimationUsingKeyFrames : Timeline
+    {
+        public Collection<DoubleKeyFrame> KeyFrames { get; } = new Collection<DoubleKeyFrame>();
+        internal override object FinalValue
+        {
+            get { var last = KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).LastOrDefault(); return last != null ? (object)last.Value : DependencyProperty.UnsetValue; }
+        }
+    }
+
+    public abstract class ObjectKeyFrame : DependencyObject { public object Value { get; set; } public KeyTime KeyTime { get; set; } }
+    public class DiscreteObjectKeyFrame : ObjectKeyFrame { }
+
+    public class ObjectAnimationUsingKeyFrames : Timeline
+    {
+        public Collection<ObjectKeyFrame> KeyFrames { get; } = new Collection<ObjectKeyFrame>();
+        internal override object FinalValue
+        {
+            get { var last = KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).LastOrDefault(); return last != null ? last.Value : DependencyProperty.UnsetValue; }
+        }
+    }
+
+    public sealed class Storyboard : Timeline
+    {
+        static readonly Dictionary<Timeline, (string Name, string Property, DependencyObject Target)> targets = new Dictionary<Timeline, (string, string, DependencyObject)>();
+
+        public Collection<Timeline> Children { get; } = new Collection<Timeline>();
+
+        /// <summary>The element whose names the children's TargetName look up (set by the XAML loader).</summary>
+        internal FrameworkElement NameScope { get; set; }
+
+        public static void SetTargetName(Timeline element, string name) { lock (targets) { targets.TryGetValue(element, out var t); targets[element] = (name, t.Property, t.Target); } }
+        public static string GetTargetName(Timeline element) { lock (targets) return targets.TryGetValue(element, out var t) ? t.Name : null; }
+        public static void SetTargetProperty(Timeline element, PropertyPath path) { lock (targets) { targets.TryGetValue(element, out var t); targets[element] = (t.Name, path?.Path, t.Target); } }
+        public static PropertyPath GetTargetProperty(Timeline element) { lock (targets) return targets.TryGetValue(element, out var t) && t.Property != null ? new PropertyPath(t.Property) : null; }
+        public static void SetTarget(Timeline timeline, DependencyObject target) { lock (targets) { targets.TryGetValue(timeline, out var t); targets[timeline] = (t.Name, t.Property, target); } }
+
+        public ClockState GetCurrentState() { return ClockState.Stopped; }
+
+        public void Begin()
+        {
+            Deployment.Current.Dispatcher.BeginInvoke(() =>
+            {
+                foreach (var child in Children) Apply(child);
+                foreach (var child in Children) child.RaiseCompleted();
+                RaiseCompleted();
+            });
+        }
+
+        public void Stop() { }
+        public void Pause() { }
+        public void Resume() { }
+        public void SkipToFill() { }
+
+        void Apply(Timeline child)
+        {
+            (string Name, string Property, DependencyObject Target) t;
+            lock (targets) if (!targets.TryGetValue(child, out t)) return;
+            var value = child.FinalValue;
+            if (value == DependencyProperty.UnsetValue || t.Property == null) return;
+            var target = t.Target ?? (t.Name != null ? NameScope?.FindName(t.Name) as DependencyObject : NameScope);
+            // Only plain property paths such as "(UIElement.Visibility)" or "Opacity" are applied.
+            var path = t.Property.Trim('(', ')');
+            if (target == null || path.Contains(")")) return;
+            var dp = DependencyProperty.Find(target.GetType(), path.Substring(path.LastIndexOf('.') + 1));
+            if (dp != null) target.SetValue(dp, ValueConversion.To(value, dp.PropertyType));
+        }
+    }
+}
