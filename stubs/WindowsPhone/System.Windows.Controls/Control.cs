@@ -12,9 +12,10 @@ namespace System.Windows
     public class FrameworkTemplate : DependencyObject
     {
         /// <summary>Builds a new copy of the template's tree (set by the XAML loader).</summary>
-        internal Func<FrameworkElement> Factory;
+        internal Func<FrameworkElement, FrameworkElement> Factory;
 
-        internal FrameworkElement Build() { return Factory?.Invoke(); }
+        /// <summary>A new copy of the tree; a control template's TemplateBindings read the templated parent.</summary>
+        internal FrameworkElement Build(FrameworkElement templatedParent = null) { return Factory?.Invoke(templatedParent); }
     }
 
     public class DataTemplate : FrameworkTemplate
@@ -116,7 +117,7 @@ namespace System.Windows.Controls
             }
             var template = Template;
             if (template == null) return false;
-            templateRoot = template.Build();
+            templateRoot = template.Build(this);
             if (templateRoot == null) return false;
             templateRoot.TemplatedParent = this;
             Adopt(null, templateRoot);

@@ -65,6 +65,12 @@ namespace System.Windows.Controls
                 Items.Clear();
                 foreach (var item in items) Items.Add(item);
             }
+            RegenerateFrom(items);
+        }
+
+        /// <summary>Builds a container for each entry shown.</summary>
+        internal void RegenerateFrom(List<object> items)
+        {
             foreach (var container in containers) Adopt(container, null);
             containers.Clear();
             foreach (var item in items)

@@ -43,6 +43,7 @@ namespace System.Windows.Data
         readonly FrameworkElement target;
         readonly DependencyProperty property;
         readonly List<(INotifyPropertyChanged Source, PropertyChangedEventHandler Handler)> listeners = new List<(INotifyPropertyChanged, PropertyChangedEventHandler)>();
+        readonly List<(DependencyObject Source, Action<DependencyProperty> Handler)> elementListeners = new List<(DependencyObject, Action<DependencyProperty>)>();
         bool updating;
 
         internal BindingExpression(FrameworkElement target, DependencyProperty property, Binding binding)
@@ -79,11 +80,19 @@ namespace System.Windows.Data
         {
             foreach (var listener in listeners) listener.Source.PropertyChanged -= listener.Handler;
             listeners.Clear();
+            foreach (var listener in elementListeners) listener.Source.ValueChanged -= listener.Handler;
+            elementListeners.Clear();
             object value = Source;
             foreach (var step in Steps)
             {
                 if (value == null) break;
-                if (value is INotifyPropertyChanged notifying)
+                if (value is DependencyObject element && DependencyProperty.Find(element.GetType(), step) is DependencyProperty dp)
+                {
+                    Action<DependencyProperty> changed = p => { if (p == dp) target.Dispatcher.BeginInvoke(Refresh); };
+                    element.ValueChanged += changed;
+                    elementListeners.Add((element, changed));
+                }
+                else if (value is INotifyPropertyChanged notifying)
                 {
                     PropertyChangedEventHandler handler = (s, e) =>
                     {

@@ -131,11 +131,15 @@ namespace System.Windows
             if (Equals(old, value)) return;
             var args = new DependencyPropertyChangedEventArgs(dp, old, value);
             dp.Metadata.PropertyChangedCallback?.Invoke(this, args);
+            ValueChanged?.Invoke(dp);
             OnPropertyChanged(args);
             if (bindings.TryGetValue(dp, out var expression)) expression.TargetChanged();
         }
 
         /// <summary>The element whose values inherited properties (DataContext) take when none is set here.</summary>
+        /// <summary>Told of each changed value (bindings whose source is an element listen).</summary>
+        internal event Action<DependencyProperty> ValueChanged;
+
         internal virtual DependencyObject InheritanceParent { get { return null; } }
 
         internal virtual void OnPropertyChanged(DependencyPropertyChangedEventArgs e) { }

@@ -1,0 +1,167 @@
+// Stand-in for the phone: starts the app on a device folder, navigates to the manifest's first page,
+// shows each screen as text and takes the user's actions from standard input (the README lists them).
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using System.Xml.Linq;
+using Microsoft.Phone;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Shell;
+
+namespace Phone
+{
+    internal static class Program
+    {
+        static Screen screen = new Screen();
+        static ObdaVia.App app;
+
+        static int Main(string[] args)
+        {
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--device" && i + 1 < args.Length) Device.Folder = args[++i];
+                else if (args[i] == "--no-push") Device.PushAvailable = false;
+            }
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            Application.Unhandled += e => Console.WriteLine("! unhandled exception: " + e.ExceptionObject);
+            PhoneApplicationFrame.BackedOut += (s, e) => Close();
+            Application.Terminated += (s, e) => Close();
+
+            var manifest = XDocument.Load(Path.Combine("Properties", "WMAppManifest.xml"));
+            var firstPage = manifest.Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
+            Ui(() =>
+            {
+                app = new ObdaVia.App();
+                PhoneApplicationService.Current?.RaiseLaunching();
+                app.RootFrame.Navigate(new Uri("/" + firstPage, UriKind.Relative));
+            });
+            Settle();
+            Show();
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                Console.WriteLine("> " + line);
+                var parts = line.Split(new[] { ' ' }, 2);
+                var rest = parts.Length > 1 ? parts[1] : "";
+                try
+                {
+                    if (!Act(parts[0], rest)) return 0;
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("! " + (e.InnerException ?? e).Message);
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>Carries out one action of the user; false ends the run.</summary>
+        static bool Act(string command, string rest)
+        {
+            switch (command)
+            {
+                case "tap":
+                    int id = int.Parse(rest);
+                    if (!screen.Taps.TryGetValue(id, out var tap)) throw new ArgumentException("Nothing to tap at " + id);
+                    Ui(tap);
+                    break;
+                case "type":
+                    var words = rest.Split(new[] { ' ' }, 2);
+                    if (!screen.Boxes.TryGetValue(int.Parse(words[0]), out var box)) throw new ArgumentException("No text box at " + words[0]);
+                    Ui(() => box.Text = words.Length > 1 ? words[1] : "");
+                    break;
+                case "back":
+                    Ui(() => app.RootFrame.PressBack());
+                    break;
+                case "answer":
+                case "dismiss":
+                    var request = Device.MessageBox ?? throw new ArgumentException("No message box is shown.");
+                    request.Respond(command == "dismiss" ? (int?)null : int.Parse(rest) - 1);
+                    break;
+                case "photo":
+                case "cancel":
+                    var chooser = Device.PhotoChooser ?? throw new ArgumentException("No photo chooser is shown.");
+                    chooser.Choose(command == "cancel" ? null : Path.GetFullPath(rest, startDirectory));
+                    break;
+                case "wait":
+                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)));
+                    break;
+                case "expect":
+                    var deadline = DateTime.Now.AddSeconds(15);
+                    while (!Draw().Contains(rest) && DateTime.Now < deadline) Thread.Sleep(100);
+                    if (!Draw().Contains(rest)) Console.WriteLine("! not shown: " + rest);
+                    break;
+                case "deactivate":
+                    Ui(() =>
+                    {
+                        app.RootFrame.LeaveApp(System.Windows.Navigation.NavigationMode.New);
+                        PhoneApplicationService.Current?.RaiseDeactivated();
+                    });
+                    Console.WriteLine("(app deactivated)");
+                    break;
+                case "activate":
+                    Ui(() => PhoneApplicationService.Current?.RaiseActivated());
+                    break;
+                case "quit":
+                    return false;
+                case "show":
+                    break;
+                default:
+                    throw new ArgumentException("Unknown action: " + command);
+            }
+            Settle();
+            Show();
+            return true;
+        }
+
+        static readonly string startDirectory = Environment.CurrentDirectory;
+
+        static void Ui(Action action) { Deployment.Current.Dispatcher.Invoke(() => { action(); return 0; }); }
+
+        /// <summary>Waits until the app has been quiet for a moment.</summary>
+        static void Settle()
+        {
+            var deadline = DateTime.Now.AddSeconds(5);
+            int quiet = 0;
+            while (quiet < 6 && DateTime.Now < deadline)
+            {
+                Thread.Sleep(50);
+                quiet = Deployment.Current.Dispatcher.IsIdle ? quiet + 1 : 0;
+            }
+        }
+
+        static string Draw()
+        {
+            return Deployment.Current.Dispatcher.Invoke(() =>
+            {
+                screen = new Screen();
+                var drawn = screen.Draw(app.RootFrame);
+                lock (Device.Gate)
+                {
+                    if (Device.MessageBox != null) drawn += "--- message box ---\n" + Device.MessageBox.Show() + "\n(answer N | dismiss)\n";
+                    if (Device.PhotoChooser != null) drawn += "--- photo chooser ---\n(photo FILE | cancel)\n";
+                    foreach (var shown in Device.Shown) drawn += "--- shown by the phone ---\n" + shown + "\n";
+                }
+                return drawn;
+            });
+        }
+
+        static void Show()
+        {
+            Console.WriteLine(Draw());
+            lock (Device.Gate) Device.Shown.Clear();
+        }
+
+        static void Close()
+        {
+            PhoneApplicationService.Current?.RaiseClosing();
+            Console.WriteLine("(app closed)");
+            Environment.Exit(0);
+        }
+    }
+}
