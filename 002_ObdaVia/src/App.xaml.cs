@@ -4,7 +4,7 @@ using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using ObdaVia.ViewModel;
 using GS.Helpers;
-using GS.Utilities;
+using TELSALIA.Utilities;
 
 namespace ObdaVia
 {

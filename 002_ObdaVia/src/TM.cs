@@ -15,10 +15,9 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Info;
 using Microsoft.Phone.Notification;
-using Microsoft.Phone.Net.NetworkInformation;
 using Microsoft.Phone.Marketplace;
 using TELSALIA.Controls;
-using GS.Utilities;
+using TELSALIA.Utilities;
 using System.Text;
 using ObdaVia.Interface;
 using System.Reflection;
@@ -513,7 +512,7 @@ namespace ObdaVia
 				{
 						try {
 								if (showProgressIndicator) {
-										ShowProgressIndicator (ProgressTypes.Busy, message);
+										ShowProgressIndicator (ProgressTypes.IndeterminateTop, message);
 								}
 
 								HttpWebRequest webRequest = WebRequest.Create (requestUri) as HttpWebRequest;
@@ -758,7 +757,7 @@ namespace ObdaVia
 							
 							Deployment.Current.Dispatcher.SmartBeginInvoke (() => {
 							
-							HUD.Default.Type = HUDTypes.Info;
+							HUD.Default.Type = HUDTypes.Message;
 							HUD.Default.Text = AppResources.ErrorMessageNotSent;
 							HUD.Default.Show ();
 							
@@ -784,7 +783,7 @@ namespace ObdaVia
 
 										Deployment.Current.Dispatcher.SmartBeginInvoke (() => {
 												
-												HUD.Default.Type = HUDTypes.Info;
+												HUD.Default.Type = HUDTypes.Message;
 												HUD.Default.Text = AppResources.ErrorMessageNotSent;
 												HUD.Default.Show ();
 										});
@@ -865,7 +864,7 @@ namespace ObdaVia
 
                         Deployment.Current.Dispatcher.SmartBeginInvoke (() => {
                                                                    
-							HUD.Default.Type = HUDTypes.Info;
+							HUD.Default.Type = HUDTypes.Message;
 							HUD.Default.Text = AppResources.ErrorMessageNotSent;
 
                             switch (error_code) {
@@ -892,7 +891,7 @@ namespace ObdaVia
 														Deployment.Current.Dispatcher.SmartBeginInvoke (() =>
 				{
 														
-					HUD.Default.Type = HUDTypes.Info;
+					HUD.Default.Type = HUDTypes.Message;
 					HUD.Default.Text = AppResources.ErrorMessageNotSent;
 					HUD.Default.Show ();
 				});
@@ -942,7 +941,7 @@ namespace ObdaVia
 								parameters ["DEVICEID"] = DeviceId;
 								parameters ["USERNAME"] = ViewModelLocator.UserStatic.Nickname;
 								parameters ["photo"] = "file://contacts/" + ViewModelLocator.UserStatic.Nickname + ".jpg";
-								ShowProgressIndicator (ProgressTypes.Progress, AppResources.ProgressUploading);
+								ShowProgressIndicator (ProgressTypes.DeterminateTop, AppResources.ProgressUploading);
 								
 								webRequest.PostMultiPartAsync (parameters,  asyncResult => {		
 										WebResponse webResponse = webRequest.EndGetResponse (asyncResult);

@@ -66,13 +66,13 @@ namespace Phone
             switch (command)
             {
                 case "tap":
-                    int id = int.Parse(rest);
+                    int id = screen.Find(rest);
                     if (!screen.Taps.TryGetValue(id, out var tap)) throw new ArgumentException("Nothing to tap at " + id);
                     Ui(tap);
                     break;
                 case "type":
                     var words = rest.Split(new[] { ' ' }, 2);
-                    if (!screen.Boxes.TryGetValue(int.Parse(words[0]), out var box)) throw new ArgumentException("No text box at " + words[0]);
+                    if (!screen.Boxes.TryGetValue(screen.Find(words[0]), out var box)) throw new ArgumentException("No text box at " + words[0]);
                     Ui(() => box.Text = words.Length > 1 ? words[1] : "");
                     break;
                 case "back":

@@ -26,7 +26,25 @@ namespace Phone
             return id;
         }
 
-        void Line(int depth, string line) { text.Append(' ', depth * 2).AppendLine(line); }
+        /// <summary>The line each number stands on, so an action can name it by its text.</summary>
+        internal readonly Dictionary<int, string> Labels = new Dictionary<int, string>();
+
+        void Line(int depth, string line)
+        {
+            if (line.StartsWith("[") && int.TryParse(line.Substring(1, line.IndexOf(']') - 1), out int id)) Labels[id] = line;
+            text.Append(' ', depth * 2).AppendLine(line);
+        }
+
+        /// <summary>A number, or the first number whose line holds the text.</summary>
+        internal int Find(string what)
+        {
+            if (int.TryParse(what, out int id)) return id;
+            foreach (var label in Labels.OrderBy(l => l.Key))
+            {
+                if (label.Value.Contains(what)) return label.Key;
+            }
+            throw new ArgumentException("Nothing shown as " + what);
+        }
 
         /// <summary>Draws the frame's page, open popups and the OS's screens (called on the UI thread).</summary>
         internal string Draw(PhoneApplicationFrame frame)
@@ -83,6 +101,9 @@ namespace Phone
                     return;
                 case ProgressBar _:
                     return;
+                case PivotItem section:
+                    Line(depth, "## " + section.Header);
+                    break;
                 case Selector selector:
                     var headers = (selector as LongListSelector)?.Headers;
                     foreach (var container in selector.Containers)

@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using ObdaVia.ViewModel;
 using Microsoft.Phone.Shell;
-using Clarity.Phone.Extensions;
 #endregion
 
 namespace ObdaVia.Model {

@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight;
 using TELSALIA.Utilities;
 using Newtonsoft.Json;
 using System.Windows;
-using ObdaVia.Observables;
 
 namespace ObdaVia.Model
 {

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using GalaSoft.MvvmLight.Messaging;
 using ObdaVia.ViewModel;
-using GS.Utilities;
+using TELSALIA.Utilities;
 using Microsoft.Phone.Tasks;
 using System.Windows.Data;
 using Clarity.Phone.Controls.Animations;

@@ -4,7 +4,7 @@ using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using ObdaVia.Assets.AppResources;
 using GalaSoft.MvvmLight.Messaging;
-using GS.Utilities;
+using TELSALIA.Utilities;
 using Clarity.Phone.Controls.Animations;
 
 namespace ObdaVia.View

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
@@ -11,11 +10,9 @@ using System.ComponentModel;
 using ObdaVia.ViewModel;
 using GalaSoft.MvvmLight.Messaging;
 using ObdaVia.Model;
-using ObdaVia.View.Converter;
 using ObdaVia.Assets.AppResources;
 using Clarity.Phone.Controls.Animations;
 using GalaSoft.MvvmLight.Command;
-using GalaSoft.MvvmLight.Threading;
 
 namespace ObdaVia.View
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using ObdaVia.Model;
@@ -9,7 +8,6 @@ using System.IO.IsolatedStorage;
 using System.Windows.Resources;
 
 using GalaSoft.MvvmLight.Messaging;
-using Clarity.Phone.Extensions;
 using Clarity.Phone.Controls.Animations;
 using Microsoft.Phone.Shell;
 

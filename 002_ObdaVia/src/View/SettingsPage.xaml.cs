@@ -6,7 +6,7 @@ using Microsoft.Phone.Shell;
 using ObdaVia.ViewModel;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using GS.Utilities;
+using TELSALIA.Utilities;
 using System.Windows.Media.Animation;
 using ObdaVia.Assets.AppResources;
 using Microsoft.Phone.Tasks;

@@ -11,7 +11,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Media;
 using ObdaVia.Assets.AppResources;
 using ObdaVia.Interface;
-using TM = ObdaVia.Data.ObdaViaData;
+using TM = ObdaVia.TM;
 
 namespace ObdaVia.ViewModel
 {
@@ -50,18 +50,18 @@ namespace ObdaVia.ViewModel
                         {
                             if (r == 0)
                             {
-                                SendMessage(ProgressTypes.Replace, "1", this);
+                                SendMessage(ProgressTypes.DeterminateMiddle, "1", this);
                             }
                             else
                             {
-                                SendMessage(ProgressTypes.Replace, this);
+                                SendMessage(ProgressTypes.DeterminateMiddle, this);
                             }
                         }
                     }, null);
                 }
                 else
                 {
-                    SendMessage(ProgressTypes.Replace, this);
+                    SendMessage(ProgressTypes.DeterminateMiddle, this);
                 }
             });
 
@@ -71,7 +71,7 @@ namespace ObdaVia.ViewModel
 
             Messenger.Default.Register<object>(this, "ComposeSendAsGroup", (sender) =>
             {
-                SendMessage(ProgressTypes.Replace, "1", this);
+                SendMessage(ProgressTypes.DeterminateMiddle, "1", this);
             });
 
             Messenger.Default.Register<object>(this, "ComposeAttach", (sender) =>

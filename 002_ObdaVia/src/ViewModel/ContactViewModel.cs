@@ -8,7 +8,7 @@ using System.IO.IsolatedStorage;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 
-using GS.Utilities;
+using TELSALIA.Utilities;
 
 namespace ObdaVia.ViewModel
 {

@@ -7,7 +7,7 @@ namespace ObdaVia.ViewModel
     using System.IO.IsolatedStorage;
     using System.Windows.Threading;
     using TELSALIA.Controls;
-    using GS.Utilities;
+    using TELSALIA.Utilities;
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.Messaging;
     using Microsoft.Devices;
@@ -15,12 +15,6 @@ namespace ObdaVia.ViewModel
     using Newtonsoft.Json.Linq;
     using ObdaVia.Assets.AppResources;
     using ObdaVia.Model;
-
-    /// <summary>
-    /// Contact selection callback type.
-    /// </summary>
-    /// <param name="contact">Contact view model.</param>
-    public delegate void ContactSelected(ContactViewModel contact);
 
     /// <summary>
     /// Contacts ViewModel class.

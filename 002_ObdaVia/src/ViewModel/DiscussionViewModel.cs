@@ -14,12 +14,11 @@ using System.Windows.Threading;
 
 using System.Linq;
 
-using GS.Collections.ObjectModel;
-using GS.Utilities;
+using TELSALIA.Collections.ObjectModel;
+using TELSALIA.Utilities;
 using TELSALIA.Controls;
 
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Threading;
 using GalaSoft.MvvmLight.Messaging;
 using ObdaVia.Interface;
 using ObdaVia.Assets.AppResources;
@@ -487,7 +486,7 @@ namespace ObdaVia.ViewModel
                 {
                     // The message is sent first, and the editor fields are cleared afterwards.
                     // SendMessage reads the current Message and Attachments.
-                    SendMessage(ProgressTypes.SEND, GroupId, this);
+                    SendMessage(ProgressTypes.DeterminateTop, GroupId, this);
                     Message = "";
                     Attachments.Clear();
                 });
@@ -688,7 +687,7 @@ namespace ObdaVia.ViewModel
 
             // The message is sent with the same LocalId and Guid, so server acknowledgements and
             // the AddMessage lookups match the existing entry instead of creating a new one.
-            TM.Default.SendMessage(Recipients, messageViewModel.UnparsedBody, ProgressTypes.SEND, GroupId, messageViewModel.LocalId.ToString(), messageViewModel.Guid, this);
+            TM.Default.SendMessage(Recipients, messageViewModel.UnparsedBody, ProgressTypes.DeterminateTop, GroupId, messageViewModel.LocalId.ToString(), messageViewModel.Guid, this);
         }
         /// <summary>
         /// LoadMessages is needed first so allMessagesViewModel is filled and each message's
@@ -1071,7 +1070,7 @@ namespace ObdaVia.ViewModel
                                 Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
                                 {
                                     HUD.Default.Text = AppResources.HudDone;
-                                    HUD.Default.Type = HUDTypes.Local;
+                                    HUD.Default.Type = HUDTypes.Check;
                                     HUD.Default.Show();
                                 });
 
@@ -1081,7 +1080,7 @@ namespace ObdaVia.ViewModel
                             Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
                             {
                                 HUD.Default.Text = AppResources.ErrorUsernameAlreadyTaken;
-                                HUD.Default.Type = HUDTypes.Temporary;
+                                HUD.Default.Type = HUDTypes.Error;
                                 HUD.Default.Show();
                             });
 
@@ -1091,7 +1090,7 @@ namespace ObdaVia.ViewModel
                             Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
                             {
                                 HUD.Default.Text = AppResources.ErrorUsernameInvalidFormat;
-                                HUD.Default.Type = HUDTypes.Temporary;
+                                HUD.Default.Type = HUDTypes.Error;
                                 HUD.Default.Show();
                             });
 
@@ -1101,7 +1100,7 @@ namespace ObdaVia.ViewModel
                             Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
                             {
                                 HUD.Default.Text = AppResources.ErrorServerError;
-                                HUD.Default.Type = HUDTypes.Temporary;
+                                HUD.Default.Type = HUDTypes.Error;
                                 HUD.Default.Show();
                             });
                             break;

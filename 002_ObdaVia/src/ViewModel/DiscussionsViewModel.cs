@@ -11,7 +11,7 @@ namespace ObdaVia.ViewModel
     using System.Windows.Threading;
     using System.Xml.Linq;
     using TELSALIA.Controls;
-    using GS.Utilities;
+    using TELSALIA.Utilities;
     using GalaSoft.MvvmLight;
     using Microsoft.Devices;
     using Newtonsoft.Json;
@@ -76,12 +76,12 @@ namespace ObdaVia.ViewModel
                     // The last remote id keeps the server from resending messages already filed.
                     Uri uri = new Uri(service.Value + "?DEVICEID=" + TM.Default.DeviceId + "&USERNAME=" +
                         ViewModelLocator.UserStatic.Nickname + "&LAST_MESSAGE_ID=" + lastRemoteId);
-                    TM.Default.ShowProgressIndicator(ProgressTypes.MARQUEE, AppResources.ProgressSearching);
+                    TM.Default.ShowProgressIndicator(ProgressTypes.IndeterminateTop, AppResources.ProgressSearching);
                     TM.Default.BeginWebRequest(uri, this, false);
                 }
                 catch (Exception exception)
                 {
-                    Log.Show(Logs.ERROR, exception.Message);
+                    Log.Show(Logs.Error, exception.Message);
                     // Clearing the flag here lets the next call retry when the request could not
                     // be started.
                     FetchInProgress = false;
@@ -136,7 +136,7 @@ namespace ObdaVia.ViewModel
                 }
                 catch (Exception exception)
                 {
-                    Log.Show(Logs.ERROR, exception.Message);
+                    Log.Show(Logs.Error, exception.Message);
                 }
             }
         }
@@ -181,7 +181,7 @@ namespace ObdaVia.ViewModel
                 }
                 catch (Exception exception)
                 {
-                    Log.Show(Logs.ERROR, exception.Message);
+                    Log.Show(Logs.Error, exception.Message);
                 }
                 finally
                 {
@@ -255,7 +255,7 @@ namespace ObdaVia.ViewModel
                 }
                 catch (Exception exception)
                 {
-                    Log.Show(Logs.ERROR, exception.Message);
+                    Log.Show(Logs.Error, exception.Message);
                 }
                 finally
                 {
@@ -430,7 +430,7 @@ namespace ObdaVia.ViewModel
                                 Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
                                 {
                                     HUD.Default.Text = AppResources.HudNewMessage;
-                                    HUD.Default.Type = HUDTypes.ACTION;
+                                    HUD.Default.Type = HUDTypes.Message;
                                     HUD.Default.Show();
                                 });
                             }
@@ -439,7 +439,7 @@ namespace ObdaVia.ViewModel
                 }
                 catch (Exception exception)
                 {
-                    Log.Show(Logs.ERROR, exception.Message);
+                    Log.Show(Logs.Error, exception.Message);
                 }
                 finally
                 {
@@ -499,7 +499,7 @@ namespace ObdaVia.ViewModel
                 }
                 catch (Exception exception)
                 {
-                    Log.Show(Logs.ERROR, exception.Message);
+                    Log.Show(Logs.Error, exception.Message);
                 }
                 finally
                 {
@@ -562,7 +562,7 @@ namespace ObdaVia.ViewModel
             }
             catch (Exception exception)
             {
-                Log.Show(Logs.ERROR, exception.Message);
+                Log.Show(Logs.Error, exception.Message);
             }
         }
 

@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using GalaSoft.MvvmLight.Command;
 using TELSALIA.Controls;
-using TELSALIA.Extensions;
 using TELSALIA.Utilities;
 using Microsoft.Phone.Tasks;
 using Microsoft.Xna.Framework.GamerServices;
@@ -15,7 +14,7 @@ using Microsoft.Xna.Framework.Media;
 using ObdaVia.Assets.AppResources;
 using System.Threading;
 
-using TM = ObdaVia.Data.ObdaViaData;
+using TM = ObdaVia.TM;
 
 namespace ObdaVia.ViewModel
 {
@@ -132,7 +131,7 @@ namespace ObdaVia.ViewModel
                                     }
                                     catch (Exception ee)
                                     {
-                                        Log.Show(Logs.ERROR, ee.Message);
+                                        Log.Show(Logs.Error, ee.Message);
                                     }
                                 }
                             });
@@ -142,7 +141,7 @@ namespace ObdaVia.ViewModel
                     }
                     catch (Exception e)
                     {
-                        Log.Show(Logs.ERROR, e.Message);
+                        Log.Show(Logs.Error, e.Message);
                     }
                 }
 
@@ -188,7 +187,7 @@ namespace ObdaVia.ViewModel
             }
             catch (Exception e)
             {
-                Log.Show(Logs.ERROR, e.Message);
+                Log.Show(Logs.Error, e.Message);
             }
         }
 

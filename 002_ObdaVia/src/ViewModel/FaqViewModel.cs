@@ -16,7 +16,6 @@ using System.Windows.Media.Animation;
 using System.Security.Cryptography;
 using System.IO.IsolatedStorage;
 using System.Windows.Threading;
-using GS.Animation;
 using Microsoft.Phone.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -87,7 +86,7 @@ namespace ObdaVia.ViewModel {
                         FaqEntries = entries;
                     }
                 } catch (Exception e) {
-                    GS.Utilities.Log.Show(GS.Utilities.Logs.Error, e.Message);
+                    TELSALIA.Utilities.Log.Show(TELSALIA.Utilities.Logs.Error, e.Message);
                 }
             }
             });

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight;
 using ObdaVia.Model;
-using ObdaVia.View.Converter;
 
 namespace ObdaVia.ViewModel
 {

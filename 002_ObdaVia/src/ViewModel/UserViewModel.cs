@@ -17,8 +17,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using TELSALIA.Controls;
-using GS.Utilities;
-using GS.Utilities.Common;
+using TELSALIA.Utilities;
 
 using ObdaVia.Assets.AppResources;
 using ObdaVia.Interface;
@@ -283,7 +282,7 @@ namespace ObdaVia.ViewModel
                                         else
                                             TM.Default.RemoveUserImage();
                                         HUD.Default.Text = AppResources.HudDone;
-                                        HUD.Default.Type = HUDTypes.Success;
+                                        HUD.Default.Type = HUDTypes.Check;
                                         HUD.Default.Show(HUDDoneCallback);
                                 }
                                     );

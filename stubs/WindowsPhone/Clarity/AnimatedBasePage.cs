@@ -58,6 +58,8 @@ namespace Clarity.Phone.Controls
         {
             base.OnNavigatedFrom(e);
             lastLeft = NavigationService?.CurrentSource;
+            // A page with an open popup leaves without its animation.
+            if (IsPopupOpen()) return;
             Animate(e.NavigationMode == NavigationMode.Back ? AnimationType.NavigateBackwardOut : AnimationType.NavigateForwardOut, e.Uri);
         }
 
@@ -93,5 +95,7 @@ namespace Clarity.Phone.Controls
         }
 
         protected virtual void AnimationsComplete(AnimationType animationType) { }
+
+        protected virtual bool IsPopupOpen() { return false; }
     }
 }

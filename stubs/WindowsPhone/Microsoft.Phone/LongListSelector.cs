@@ -23,6 +23,9 @@ namespace Microsoft.Phone.Controls
         /// <summary>Group headers, in the order of the containers they stand before.</summary>
         internal readonly Dictionary<FrameworkElement, object> Headers = new Dictionary<FrameworkElement, object>();
 
+        /// <summary>The jump list is a popup of the phone; the stand-in never opens it.</summary>
+        public bool IsPopupOpen() { return false; }
+
         internal override void Regenerate()
         {
             if (!IsGroupingEnabled || ItemsSource == null)

@@ -193,6 +193,7 @@ namespace System.Windows.Controls
     {
         public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
         public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
+        public double ScrollableHeight { get { return 0; } }
         public void ScrollToVerticalOffset(double offset) { }
     }
 }

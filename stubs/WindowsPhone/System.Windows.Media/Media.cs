@@ -67,6 +67,7 @@ namespace System.Windows.Media
         public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
         public static Color Red { get { return Color.FromArgb(255, 255, 0, 0); } }
         public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
+        public static Color Orange { get { return Color.FromArgb(255, 255, 165, 0); } }
     }
 
     public abstract class Brush : DependencyObject

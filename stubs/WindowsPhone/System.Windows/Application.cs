@@ -17,8 +17,6 @@ namespace System.Windows
         public bool Handled { get; set; }
     }
 
-    public class Settings { public bool EnableFrameRateCounter { get; set; } public bool EnableRedrawRegions { get; set; } }
-    public class SilverlightHost { public Settings Settings { get; } = new Settings(); }
 
     public class Deployment : DependencyObject
     {
@@ -42,7 +40,7 @@ namespace System.Windows
         public static Application Current { get; private set; }
         public ResourceDictionary Resources { get; set; }
         public IList ApplicationLifetimeObjects { get; private set; }
-        public SilverlightHost Host { get; } = new SilverlightHost();
+        public Interop.SilverlightHost Host { get; } = new Interop.SilverlightHost();
 
         public UIElement RootVisual
         {
@@ -85,6 +83,12 @@ namespace System.Windows
             return stream == null ? null : new StreamResourceInfo(stream, null);
         }
     }
+}
+
+namespace System.Windows.Interop
+{
+    public class Settings { public bool EnableFrameRateCounter { get; set; } public bool EnableRedrawRegions { get; set; } }
+    public class SilverlightHost { public Settings Settings { get; } = new Settings(); }
 }
 
 namespace System.Windows.Resources

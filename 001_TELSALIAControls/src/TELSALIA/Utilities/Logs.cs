@@ -1,0 +1,13 @@
+namespace TELSALIA.Utilities
+{
+    /// <summary>
+    /// The kind of a log line.
+    /// </summary>
+    public enum Logs
+    {
+        Error,
+        Exception,
+        Debug,
+        LOCAL_FAILURE
+    }
+}

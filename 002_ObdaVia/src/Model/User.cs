@@ -1,0 +1,9 @@
+namespace ObdaVia.Model
+{
+    /// <summary>
+    /// The user of this phone.
+    /// </summary>
+    public class User : Contact
+    {
+    }
+}
