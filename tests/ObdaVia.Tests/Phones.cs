@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace ObdaVia.Tests
+{
+    /// <summary>Runs the phone program and the web service stand-in as a user would start them.</summary>
+    public static class Phones
+    {
+        static readonly string root = FindRoot();
+        static readonly string configuration = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+
+        static string FindRoot()
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "ObdaVia.slnx"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return dir;
+        }
+
+        internal static string Dll(string project, string name)
+        {
+            return Path.Combine(root, "stubs", project, "bin", configuration, "net10.0", name + ".dll");
+        }
+
+        public static string NewDevice()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "obdavia-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Starts a phone on the device folder, plays the actions and returns all it showed.</summary>
+        public static string Run(string device, string actions, string options = "")
+        {
+            var start = new ProcessStartInfo("dotnet", "\"" + Dll("Phone", "Phone") + "\" --device \"" + device + "\" " + options)
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            using (var phone = Process.Start(start))
+            {
+                var output = phone.StandardOutput.ReadToEndAsync();
+                phone.StandardInput.Write(actions.Replace("\r", "") + "\nquit\n");
+                phone.StandardInput.Close();
+                if (!phone.WaitForExit(120000)) phone.Kill(true);
+                return output.Result;
+            }
+        }
+
+        /// <summary>The last screen a run showed.</summary>
+        public static string Last(string output)
+        {
+            int at = output.LastIndexOf("=== ", StringComparison.Ordinal);
+            return at < 0 ? output : output.Substring(at);
+        }
+    }
+
+    /// <summary>The web service stand-in on the settings file's port, for the tests that need it.</summary>
+    public sealed class Server : IDisposable
+    {
+        Process process;
+        public StringWriter Log = new StringWriter();
+
+        public Server()
+        {
+            Start();
+        }
+
+        public void Start()
+        {
+            var start = new ProcessStartInfo("dotnet", "\"" + Phones.Dll("ObdaViaServer", "ObdaViaServer") + "\"")
+            {
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { lock (Log) Log.WriteLine(e.Data); };
+            process.BeginOutputReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", 8095)) return; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+        }
+
+        public void Stop()
+        {
+            if (process != null && !process.HasExited) process.Kill(true);
+            process?.WaitForExit();
+            process = null;
+        }
+
+        public string Requests { get { lock (Log) return Log.ToString(); } }
+
+        public void Dispose() { Stop(); }
+    }
+
+    [CollectionDefinition("server")]
+    public class ServerCollection : ICollectionFixture<Server> { }
+}

@@ -1,0 +1,20 @@
+using Xunit;
+
+namespace ObdaVia.Tests
+{
+    [Collection("server")]
+    public class StartTests
+    {
+        readonly Server server;
+        public StartTests(Server server) { this.server = server; }
+
+        [Fact]
+        public void NewDeviceStartsOnMainPageAndGoesToRegister()
+        {
+            var output = Phones.Run(Phones.NewDevice(), "show");
+            Assert.Contains("=== RegisterPage ===", Phones.Last(output));
+            Assert.Contains("text box Nickname", output);
+            Assert.Contains("app bar: cancel (disabled)", output);
+        }
+    }
+}
