@@ -19,17 +19,30 @@ namespace Phone
 
         static int Main(string[] args)
         {
+            string port = null;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--device" && i + 1 < args.Length) Device.Folder = args[++i];
+                else if (args[i] == "--port" && i + 1 < args.Length) port = args[++i];
                 else if (args[i] == "--no-push") Device.PushAvailable = false;
             }
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            var manifest = XDocument.Load(Path.Combine("Properties", "WMAppManifest.xml"));
+            if (port != null)
+            {
+                // The app is installed on this device with its settings file pointing at the service's port.
+                var installed = Path.Combine(Device.Folder, "app");
+                Directory.CreateDirectory(Path.Combine(installed, "Assets", "Data"));
+                var settings = File.ReadAllText(Path.Combine("Assets", "Data", "ObdaVia.xml"));
+                File.WriteAllText(Path.Combine(installed, "Assets", "Data", "ObdaVia.xml"), System.Text.RegularExpressions.Regex.Replace(settings, @"127\.0\.0\.1:\d+", "127.0.0.1:" + port));
+                Directory.SetCurrentDirectory(installed);
+            }
+            // The phone's language.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("en-US");
             Application.Unhandled += e => Console.WriteLine("! unhandled exception: " + e.ExceptionObject);
             PhoneApplicationFrame.BackedOut += (s, e) => Close();
             Application.Terminated += (s, e) => Close();
 
-            var manifest = XDocument.Load(Path.Combine("Properties", "WMAppManifest.xml"));
             var firstPage = manifest.Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
             Ui(() =>
             {
@@ -146,6 +159,7 @@ namespace Phone
                     if (Device.MessageBox != null) drawn += "--- message box ---\n" + Device.MessageBox.Show() + "\n(answer N | dismiss)\n";
                     if (Device.PhotoChooser != null) drawn += "--- photo chooser ---\n(photo FILE | cancel)\n";
                     foreach (var shown in Device.Shown) drawn += "--- shown by the phone ---\n" + shown + "\n";
+                    drawn += Microsoft.Phone.Notification.HttpNotificationChannel.Describe();
                 }
                 return drawn;
             });

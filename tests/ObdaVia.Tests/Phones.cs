@@ -33,9 +33,9 @@ namespace ObdaVia.Tests
         }
 
         /// <summary>Starts a phone on the device folder, plays the actions and returns all it showed.</summary>
-        public static string Run(string device, string actions, string options = "")
+        public static string Run(Server server, string device, string actions, string options = "")
         {
-            var start = new ProcessStartInfo("dotnet", "\"" + Dll("Phone", "Phone") + "\" --device \"" + device + "\" " + options)
+            var start = new ProcessStartInfo("dotnet", "\"" + Dll("Phone", "Phone") + "\" --device \"" + device + "\" --port " + server.Port + " " + options)
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
@@ -59,11 +59,21 @@ namespace ObdaVia.Tests
         }
     }
 
-    /// <summary>The web service stand-in on the settings file's port, for the tests that need it.</summary>
+    /// <summary>The web service stand-in on a port of its own; the phones are installed pointing at it.</summary>
     public sealed class Server : IDisposable
     {
         Process process;
         public StringWriter Log = new StringWriter();
+        public readonly int Port = FreePort();
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public Server()
         {
@@ -72,7 +82,7 @@ namespace ObdaVia.Tests
 
         public void Start()
         {
-            var start = new ProcessStartInfo("dotnet", "\"" + Phones.Dll("ObdaViaServer", "ObdaViaServer") + "\"")
+            var start = new ProcessStartInfo("dotnet", "\"" + Phones.Dll("ObdaViaServer", "ObdaViaServer") + "\" " + Port)
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
@@ -82,7 +92,7 @@ namespace ObdaVia.Tests
             process.BeginOutputReadLine();
             for (int i = 0; i < 100; i++)
             {
-                try { using (new TcpClient("127.0.0.1", 8095)) return; }
+                try { using (new TcpClient("127.0.0.1", Port)) return; }
                 catch (SocketException) { Thread.Sleep(100); }
             }
         }
@@ -98,7 +108,4 @@ namespace ObdaVia.Tests
 
         public void Dispose() { Stop(); }
     }
-
-    [CollectionDefinition("server")]
-    public class ServerCollection : ICollectionFixture<Server> { }
 }

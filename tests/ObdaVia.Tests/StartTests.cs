@@ -2,8 +2,7 @@ using Xunit;
 
 namespace ObdaVia.Tests
 {
-    [Collection("server")]
-    public class StartTests
+    public class StartTests : IClassFixture<Server>
     {
         readonly Server server;
         public StartTests(Server server) { this.server = server; }
@@ -11,7 +10,7 @@ namespace ObdaVia.Tests
         [Fact]
         public void NewDeviceStartsOnMainPageAndGoesToRegister()
         {
-            var output = Phones.Run(Phones.NewDevice(), "show");
+            var output = Phones.Run(server, Phones.NewDevice(), "show");
             Assert.Contains("=== RegisterPage ===", Phones.Last(output));
             Assert.Contains("text box Nickname", output);
             Assert.Contains("app bar: cancel (disabled)", output);

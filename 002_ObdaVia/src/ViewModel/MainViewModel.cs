@@ -258,7 +258,7 @@ namespace ObdaVia.ViewModel
 
                             Discussions.FetchInProgress = false;
 
-                            Discussions.FetchMessage();
+                            TM.Default.StartFetchingMessage();
                         };
                     }
 
@@ -286,7 +286,7 @@ namespace ObdaVia.ViewModel
                     {
                         registering = false;
                     }
-                });
+                }, true);
 
             Messenger.Default.Register<object>(this, "Settings", (sender) =>
             {
@@ -299,7 +299,7 @@ namespace ObdaVia.ViewModel
                 }
                 else
                     Messenger.Default.Send(new Uri("/" + TM.AssemblyShortName + ";component/View/SettingsPage.xaml", UriKind.Relative), "NavigationRequest");
-            });
+            }, true);
 
             Messenger.Default.Register<object>(this, "ComposeMessage", (sender) =>
             {
@@ -310,7 +310,7 @@ namespace ObdaVia.ViewModel
                 }
                 else
                     Messenger.Default.Send(new Uri("/" + TM.AssemblyShortName + ";component/View/ComposePage.xaml", UriKind.Relative), "NavigationRequest");
-            });
+            }, true);
 
             Messenger.Default.Register<object>(this, "FetchMessage", (sender) =>
             {
@@ -322,7 +322,7 @@ namespace ObdaVia.ViewModel
                 else {
                     Discussions.FetchMessage();
                 }
-            });
+            }, true);
 
             Messenger.Default.Register<object>(this, "Discussion_Loaded", (sender) =>
                 {

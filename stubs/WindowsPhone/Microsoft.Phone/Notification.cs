@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
@@ -46,6 +47,12 @@ namespace Microsoft.Phone.Notification
         public event EventHandler<NotificationEventArgs> ShellToastNotificationReceived;
         public event EventHandler<NotificationChannelErrorEventArgs> ErrorOccurred;
 
+        /// <summary>The open channels, as the phone's settings would list them.</summary>
+        internal static string Describe()
+        {
+            lock (open) return string.Concat(open.Values.Select(c => "push channel " + c.ChannelName + ": toast " + (c.IsShellToastBound ? "bound" : "unbound") + ", tile " + (c.IsShellTileBound ? "bound" : "unbound") + "\n"));
+        }
+
         public static HttpNotificationChannel Find(string channelName)
         {
             lock (open) return open.TryGetValue(channelName, out var channel) ? channel : null;
@@ -62,9 +69,13 @@ namespace Microsoft.Phone.Notification
             listener.Prefixes.Add(prefix);
             listener.Start();
             lock (open) open[ChannelName] = this;
-            ChannelUri = new Uri(prefix);
             Task.Run(Listen);
-            Task.Run(() => ChannelUriUpdated?.Invoke(this, new NotificationChannelUriEventArgs { ChannelUri = ChannelUri }));
+            // The push service answers with the channel's URI later, as on the phone.
+            Task.Run(() =>
+            {
+                ChannelUri = new Uri(prefix);
+                ChannelUriUpdated?.Invoke(this, new NotificationChannelUriEventArgs { ChannelUri = ChannelUri });
+            });
         }
 
         async Task Listen()
