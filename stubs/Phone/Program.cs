@@ -17,8 +17,13 @@ namespace Phone
         static Screen screen = new Screen();
         static ObdaVia.App app;
 
+        /// <summary>Exit code of an app process that the OS ended after deactivation.</summary>
+        const int Tombstoned = 3;
+
         static int Main(string[] args)
         {
+            if (!args.Contains("--app")) return Launch(args);
+            startDirectory = Environment.CurrentDirectory;
             string port = null;
             for (int i = 0; i < args.Length; i++)
             {
@@ -44,9 +49,19 @@ namespace Phone
             Application.Terminated += (s, e) => Close();
 
             var firstPage = manifest.Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
+            var tombstone = Path.Combine(Device.Folder, "tombstone");
             Ui(() =>
             {
                 app = new ObdaVia.App();
+                if (args.Contains("--resume") && File.Exists(tombstone))
+                {
+                    // Activation after a tombstone: the page left, with its back stack.
+                    var pages = File.ReadAllLines(tombstone).Select(u => new Uri(u, UriKind.Relative)).ToList();
+                    File.Delete(tombstone);
+                    PhoneApplicationService.Current?.RaiseActivated();
+                    app.RootFrame.Restore(pages.Skip(1), pages[0]);
+                    return;
+                }
                 PhoneApplicationService.Current?.RaiseLaunching();
                 app.RootFrame.Navigate(new Uri("/" + firstPage, UriKind.Relative));
             });
@@ -110,15 +125,16 @@ namespace Phone
                     if (!Draw().Contains(rest)) Console.WriteLine("! not shown: " + rest);
                     break;
                 case "deactivate":
+                    // The OS tombstones the app: it saves its state, then its process ends.
                     Ui(() =>
                     {
                         app.RootFrame.LeaveApp(System.Windows.Navigation.NavigationMode.New);
                         PhoneApplicationService.Current?.RaiseDeactivated();
+                        var pages = new[] { app.RootFrame.CurrentSource }.Concat(app.RootFrame.BackStack.Reverse().Select(j => j.Source));
+                        File.WriteAllLines(Path.Combine(Device.Folder, "tombstone"), pages.Select(u => u.OriginalString));
                     });
                     Console.WriteLine("(app deactivated)");
-                    break;
-                case "activate":
-                    Ui(() => PhoneApplicationService.Current?.RaiseActivated());
+                    Environment.Exit(Tombstoned);
                     break;
                 case "quit":
                     return false;
@@ -132,7 +148,47 @@ namespace Phone
             return true;
         }
 
-        static readonly string startDirectory = Environment.CurrentDirectory;
+        static string startDirectory;
+
+        /// <summary>The phone's OS: runs the app in a process of its own, passes it the user's actions,
+        /// and after a deactivation (the app's process ended) starts it again on activate.</summary>
+        static int Launch(string[] args)
+        {
+            var app = StartApp(args, false);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                var action = line.Trim();
+                if (app.HasExited)
+                {
+                    if (app.ExitCode != Tombstoned) return app.ExitCode;
+                    if (action == "quit") return 0;
+                    if (action == "activate")
+                    {
+                        Console.WriteLine("> activate");
+                        app = StartApp(args, true);
+                    }
+                    else if (action.Length > 0 && !action.StartsWith("#")) Console.WriteLine("> " + action + "\n! the app is not running: activate it");
+                    continue;
+                }
+                app.StandardInput.WriteLine(line);
+                app.StandardInput.Flush();
+                if (action == "deactivate" || action == "quit") app.WaitForExit();
+            }
+            if (!app.HasExited) app.StandardInput.Close();
+            app.WaitForExit();
+            return app.ExitCode == Tombstoned ? 0 : app.ExitCode;
+        }
+
+        static System.Diagnostics.Process StartApp(string[] args, bool resume)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath) { RedirectStandardInput = true, UseShellExecute = false };
+            if (Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet") start.ArgumentList.Add(typeof(Program).Assembly.Location);
+            foreach (var arg in args) start.ArgumentList.Add(arg);
+            start.ArgumentList.Add("--app");
+            if (resume) start.ArgumentList.Add("--resume");
+            return System.Diagnostics.Process.Start(start);
+        }
 
         static void Ui(Action action) { Deployment.Current.Dispatcher.Invoke(() => { action(); return 0; }); }
 

@@ -35,15 +35,14 @@ namespace Phone
             text.Append(' ', depth * 2).AppendLine(line);
         }
 
-        /// <summary>A number, or the first number whose line holds the text.</summary>
+        /// <summary>A number, or the number of the smallest thing whose lines hold the text.</summary>
         internal int Find(string what)
         {
             if (int.TryParse(what, out int id)) return id;
-            foreach (var label in Labels.OrderBy(l => l.Key))
-            {
-                if (label.Value.Contains(what)) return label.Key;
-            }
-            throw new ArgumentException("Nothing shown as " + what);
+            // The innermost thing showing the text: an item holds the texts of what it holds.
+            var found = Labels.Where(l => l.Value.Contains(what)).OrderBy(l => l.Value.Length).ThenBy(l => l.Key).ToList();
+            if (found.Count == 0) throw new ArgumentException("Nothing shown as " + what);
+            return found[0].Key;
         }
 
         /// <summary>Draws the frame's page, open popups and the OS's screens (called on the UI thread).</summary>
@@ -115,8 +114,12 @@ namespace Phone
                         }
                         var item = container is ContentPresenter presenter ? presenter.Content : container;
                         var selected = Equals(selector.SelectedItem, item) ? " (selected)" : "";
-                        Line(depth, "[" + Next(() => selector.SelectedItem = item) + "] item" + selected + ":");
+                        int itemId = Next(() => selector.SelectedItem = item);
+                        int start = text.Length;
+                        Line(depth, "[" + itemId + "] item" + selected + ":");
                         Element(container, depth + 1);
+                        // An item is named by any text it shows.
+                        Labels[itemId] = text.ToString(start, text.Length - start);
                     }
                     return;
             }

@@ -69,7 +69,7 @@ namespace ObdaVia.ViewModel
         /// only a prefix of this list. The list is null until LoadMessages runs and again after
         /// UnloadMessages.
         /// </summary>
-        List<MessageViewModel> allMessagesViewModel;
+        internal List<MessageViewModel> allMessagesViewModel;
 
         public bool IsProgressVisible
         {

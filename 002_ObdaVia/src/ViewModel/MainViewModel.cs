@@ -422,7 +422,7 @@ namespace ObdaVia.ViewModel
                 {
                     return;
                 }
-                var message = Discussion.MessagesViewModel
+                var message = Discussion.allMessagesViewModel
                                                 .Where(m => m is MessageViewModel && ((MessageViewModel)m).LocalId == messageLocalId)
                                                 .Select(m => m as MessageViewModel)
                                                 .Single();
