@@ -87,6 +87,7 @@ namespace TELSALIA.Controls
         public HUDCallback callback;
 
         private Timer timer;
+        private int shows;
         private Storyboard showStoryboard, hideStoryboard;
 
         public override void OnApplyTemplate()
@@ -187,7 +188,8 @@ namespace TELSALIA.Controls
 
                     // Period 0 makes the timer fire only once, two seconds after opening, and its
                     // callback runs off the UI thread.
-                    timer = new Timer(TimerCallback, null, 2000, 0);
+                    // The show's number lets only the last show's timer hide the HUD.
+                    timer = new Timer(TimerCallback, ++shows, 2000, 0);
                 }
 
                 if (showStoryboard != null)
@@ -211,6 +213,7 @@ namespace TELSALIA.Controls
             // dispatcher.
             Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
             {
+                if ((int)state != shows) return;
                 timer = null;
 
                 Hide();

@@ -67,7 +67,7 @@ namespace TELSALIA.Controls
     public RichTextBlock()
     {
       // use a private TextBlock as Content property, and expose the TextBlock API
-      textBlock = new TextBlock();
+      textBlock = new TextBlock { TextWrapping = TextWrapping };
       // The inner TextBlock is created here, before any property callback can run, since both
       // callbacks use it.
       this.Content = textBlock;

@@ -73,9 +73,6 @@ namespace System.Windows.Controls
         public static readonly DependencyProperty BackgroundProperty = DependencyProperty.Register("Background", typeof(Brush), typeof(Control), new PropertyMetadata(null));
         public static readonly DependencyProperty FontSizeProperty = DependencyProperty.Register("FontSize", typeof(double), typeof(Control), new PropertyMetadata(20.0));
 
-        /// <summary>Finds the theme style for a DefaultStyleKey (set by the XAML loader from each assembly's Themes/generic.xaml).</summary>
-        internal static Func<Type, Style> ThemeStyle = t => null;
-
         FrameworkElement templateRoot;
 
         public ControlTemplate Template { get { return (ControlTemplate)GetValue(TemplateProperty); } set { SetValue(TemplateProperty, value); } }
@@ -106,7 +103,7 @@ namespace System.Windows.Controls
             if (templateRoot != null) return false;
             if (Template == null && DefaultStyleKey is Type key)
             {
-                var style = ThemeStyle(key);
+                var style = Markup.XamlLoader.ThemeStyle(key);
                 if (style != null)
                 {
                     foreach (var setter in style.Setters.Where(s => s.Property != null && ReadLocalValue(s.Property) == DependencyProperty.UnsetValue))

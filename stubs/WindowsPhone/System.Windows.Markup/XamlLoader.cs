@@ -40,11 +40,6 @@ namespace System.Windows.Markup
             { "PhoneChromeBrush", new Media.SolidColorBrush(Media.Colors.Gray) },
         };
 
-        static XamlLoader()
-        {
-            Control.ThemeStyle = ThemeStyle;
-        }
-
         class Context
         {
             internal object Component;
@@ -109,7 +104,7 @@ namespace System.Windows.Markup
             Fill(component, Read(uri), context);
         }
 
-        static Style ThemeStyle(Type key)
+        internal static Style ThemeStyle(Type key)
         {
             var theme = themes.GetOrAdd(key.Assembly, assembly =>
             {
