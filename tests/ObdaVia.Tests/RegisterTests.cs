@@ -130,6 +130,7 @@ namespace ObdaVia.Tests
             Assert.Contains("registering...", After(output, "tap done"));
             Assert.Contains("Server error, please try again later", Phones.Last(output));
             Assert.Contains("=== RegisterPage ===", Phones.Last(output));
+            Assert.Contains("text box Nickname: \n", Phones.Last(output));
         }
     }
 }

@@ -248,6 +248,7 @@ namespace ObdaVia.ViewModel
                         HUD.Default.Type = HUDTypes.Error;
                         HUD.Default.Show();
                     });
+                    Nickname = _oldNickname;
                 }
                 else
                 {
