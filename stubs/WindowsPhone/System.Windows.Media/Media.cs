@@ -171,8 +171,8 @@ namespace System.Windows.Media.Imaging
 
         internal override void SourceSet()
         {
-            var handler = ImageOpened;
-            if (handler != null) Deployment.Current.Dispatcher.BeginInvoke(() => handler(this, new RoutedEventArgs()));
+            // Raised later, as the phone does once the image is decoded: handlers added right after it is made get it.
+            Deployment.Current.Dispatcher.BeginInvoke(() => ImageOpened?.Invoke(this, new RoutedEventArgs()));
         }
     }
 
