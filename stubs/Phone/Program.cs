@@ -195,6 +195,8 @@ namespace Phone
         /// <summary>Waits until the app has been quiet for a moment.</summary>
         static void Settle()
         {
+            // The phone reclaims memory between the user's actions.
+            GC.Collect();
             var deadline = DateTime.Now.AddSeconds(5);
             int quiet = 0;
             while (quiet < 6 && DateTime.Now < deadline)
