@@ -167,7 +167,9 @@ namespace ObdaVia.View
                     Messenger.Default.Send<object>(this, "Main_Loaded");
                     break;
 
-                // Returning from a non-discussion page ends with the slide-down animation.
+                // Returning from a discussion ends with the forward-out turnstile, from any other
+                // page with the slide-down animation.
+                case AnimationType.TurnstileForwardOutAnimator:
                 case AnimationType.SlideDownAnimator:
 
 

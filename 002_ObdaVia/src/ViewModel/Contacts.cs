@@ -56,8 +56,9 @@ namespace ObdaVia.ViewModel
                     selectedItem = value;
                     RaisePropertyChanged("SelectedItem");
 
-                    // The app first navigates back to the main page, then passes the contact on. A
-                    // selected item that is not a ContactViewModel is passed as null.
+                    // The app first navigates back to the main page, then passes the contact on and
+                    // clears the selection, so the same contact can be picked again. A selected item
+                    // that is not a ContactViewModel is passed as null.
                     if (selectedItem != null && ContactSelected != null)
                     {
                         // Go to Main Page.
@@ -65,6 +66,7 @@ namespace ObdaVia.ViewModel
 
                         // Call contact selected.
                         ContactSelected(selectedItem as ContactViewModel);
+                        SelectedItem = null;
                     }
                 }
             }
