@@ -101,6 +101,11 @@ namespace Phone
                     return;
                 case ProgressBar _:
                     return;
+                case Border border:
+                    // A red border (an unsent message) is told in words.
+                    if (border.BorderBrush is System.Windows.Media.SolidColorBrush brush && brush.Color.Equals(System.Windows.Media.Colors.Red) && border.BorderThickness.Left > 0)
+                        Line(depth, "(red)");
+                    break;
                 case PivotItem section:
                     Line(depth, "## " + section.Header);
                     break;
