@@ -101,6 +101,9 @@ namespace Phone
                     return;
                 case ProgressBar _:
                     return;
+                case Border border when border.BorderBrush is System.Windows.Media.SolidColorBrush brush && brush.Color.Equals(System.Windows.Media.Colors.Red):
+                    Line(depth, "(red)");
+                    break;
                 case PivotItem section:
                     Line(depth, "## " + section.Header);
                     break;

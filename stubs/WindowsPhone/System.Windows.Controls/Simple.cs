@@ -60,8 +60,10 @@ namespace System.Windows.Controls
         UIElement child;
         public UIElement Child { get { return child; } set { Adopt(child, value); child = value; } }
         public Brush Background { get; set; }
-        public Brush BorderBrush { get; set; }
-        public Thickness BorderThickness { get; set; }
+        public static readonly DependencyProperty BorderBrushProperty = DependencyProperty.Register("BorderBrush", typeof(Brush), typeof(Border), new PropertyMetadata(null));
+        public static readonly DependencyProperty BorderThicknessProperty = DependencyProperty.Register("BorderThickness", typeof(Thickness), typeof(Border), new PropertyMetadata(default(Thickness)));
+        public Brush BorderBrush { get { return (Brush)GetValue(BorderBrushProperty); } set { SetValue(BorderBrushProperty, value); } }
+        public Thickness BorderThickness { get { return (Thickness)GetValue(BorderThicknessProperty); } set { SetValue(BorderThicknessProperty, value); } }
         public CornerRadius CornerRadius { get; set; }
         public Thickness Padding { get; set; }
         internal override IEnumerable<FrameworkElement> ChildElements { get { return child is FrameworkElement fe ? new[] { fe } : Enumerable.Empty<FrameworkElement>(); } }
