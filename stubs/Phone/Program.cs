@@ -46,7 +46,6 @@ namespace Phone
             System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("en-US");
             Application.Unhandled += e => Console.WriteLine("! unhandled exception: " + e.ExceptionObject);
             PhoneApplicationFrame.BackedOut += (s, e) => Close();
-            Application.Terminated += (s, e) => Close();
 
             var firstPage = manifest.Descendants().First(e => e.Name.LocalName == "DefaultTask").Attribute("NavigationPage").Value;
             var tombstone = Path.Combine(Device.Folder, "tombstone");

@@ -39,7 +39,6 @@ namespace Microsoft.Phone.Controls
     public enum SupportedPageOrientation { Portrait = 1, Landscape = 2, PortraitOrLandscape = 3 }
     public enum PageOrientation { None = 0, Portrait = 1, Landscape = 2, PortraitUp = 5, LandscapeLeft = 18, LandscapeRight = 34 }
 
-    public class OrientationChangedEventArgs : EventArgs { public PageOrientation Orientation { get; set; } }
 
     public class PhoneApplicationPage : Page
     {
@@ -49,7 +48,6 @@ namespace Microsoft.Phone.Controls
         public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
 
         protected virtual void OnBackKeyPress(CancelEventArgs e) { BackKeyPress?.Invoke(this, e); }
-        protected virtual void OnOrientationChanged(OrientationChangedEventArgs e) { }
         public event EventHandler<CancelEventArgs> BackKeyPress;
 
         /// <summary>The hardware back key: true when the page cancelled it.</summary>
@@ -79,8 +77,6 @@ namespace Microsoft.Phone.Controls
         public event NavigatedEventHandler Navigated;
         public event NavigatingCancelEventHandler Navigating;
         public event NavigationFailedEventHandler NavigationFailed;
-        public event EventHandler<ObscuredEventArgs> Obscured;
-        public event EventHandler Unobscured;
 
         /// <summary>Told when a back key finds nothing behind the page: the app closes (the phone program listens).</summary>
         internal static event EventHandler BackedOut;
@@ -187,5 +183,4 @@ namespace Microsoft.Phone.Controls
         }
     }
 
-    public class ObscuredEventArgs : EventArgs { public bool IsLocked { get; set; } }
 }

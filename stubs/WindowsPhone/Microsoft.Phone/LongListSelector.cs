@@ -8,17 +8,12 @@ using System.Windows.Controls;
 
 namespace Microsoft.Phone.Controls
 {
-    public enum LongListSelectorLayoutMode { List, Grid }
 
     public class LongListSelector : ListBox
     {
         public bool IsGroupingEnabled { get; set; }
         public DataTemplate GroupHeaderTemplate { get; set; }
-        public DataTemplate ListHeaderTemplate { get; set; }
-        public DataTemplate ListFooterTemplate { get; set; }
-        public Style JumpListStyle { get; set; }
         public bool HideEmptyGroups { get; set; }
-        public LongListSelectorLayoutMode LayoutMode { get; set; }
 
         /// <summary>Group headers, in the order of the containers they stand before.</summary>
         internal readonly Dictionary<FrameworkElement, object> Headers = new Dictionary<FrameworkElement, object>();

@@ -74,7 +74,6 @@ namespace Microsoft.Phone.Tasks
     public sealed class EmailComposeTask
     {
         public string To { get; set; }
-        public string Cc { get; set; }
         public string Subject { get; set; }
         public string Body { get; set; }
         public void Show() { Microsoft.Phone.Device.Show("mail to: " + To + "\nsubject: " + Subject + "\n" + Body); }
@@ -88,12 +87,6 @@ namespace Microsoft.Phone.Tasks
         public string ContentIdentifier { get; set; }
         public MarketplaceContentType ContentType { get; set; }
         public void Show() { Microsoft.Phone.Device.Show("store page: " + (ContentIdentifier ?? "this app")); }
-    }
-
-    public sealed class WebBrowserTask
-    {
-        public Uri Uri { get; set; }
-        public void Show() { Microsoft.Phone.Device.Show("browser: " + Uri); }
     }
 }
 
@@ -205,7 +198,6 @@ namespace Microsoft.Xna.Framework.Media
         public string Name { get { return Path.GetFileName(file); } }
         public DateTime Date { get { return File.GetLastWriteTime(file); } }
         public Stream GetImage() { return new MemoryStream(File.ReadAllBytes(file)); }
-        public Stream GetThumbnail() { return GetImage(); }
     }
 
     public sealed class PictureCollection : IEnumerable<Picture>
@@ -221,7 +213,6 @@ namespace Microsoft.Xna.Framework.Media
     {
         static string Folder { get { return Microsoft.Phone.Device.PathOf("MediaLibrary"); } }
         public PictureCollection Pictures { get { return new PictureCollection(Folder); } }
-        public PictureCollection SavedPictures { get { return Pictures; } }
 
         public Picture SavePicture(string name, Stream source)
         {

@@ -59,12 +59,10 @@ namespace Microsoft.Phone.Shell
         public bool IsMenuEnabled { get; set; }
         public ApplicationBarMode Mode { get; set; }
         public double Opacity { get; set; }
-        public Color BackgroundColor { get; set; }
-        public Color ForegroundColor { get; set; }
     }
 
     public class LaunchingEventArgs : EventArgs { }
-    public class ActivatedEventArgs : EventArgs { public bool IsApplicationInstancePreserved { get; internal set; } }
+    public class ActivatedEventArgs : EventArgs { }
     public class DeactivatedEventArgs : EventArgs { }
     public class ClosingEventArgs : EventArgs { }
 

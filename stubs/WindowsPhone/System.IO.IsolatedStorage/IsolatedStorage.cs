@@ -41,7 +41,6 @@ namespace System.IO.IsolatedStorage
         public bool FileExists(string path) { return File.Exists(Full(path)); }
         public bool DirectoryExists(string path) { return Directory.Exists(Full(path)); }
         public void CreateDirectory(string dir) { Directory.CreateDirectory(Full(dir)); }
-        public void DeleteDirectory(string dir) { Directory.Delete(Full(dir)); }
 
         public void DeleteFile(string file)
         {
@@ -56,7 +55,6 @@ namespace System.IO.IsolatedStorage
         public IsolatedStorageFileStream OpenFile(string path, FileMode mode) { return new IsolatedStorageFileStream(path, mode, this); }
         public IsolatedStorageFileStream OpenFile(string path, FileMode mode, FileAccess access) { return new IsolatedStorageFileStream(path, mode, access, this); }
         public IsolatedStorageFileStream OpenFile(string path, FileMode mode, FileAccess access, FileShare share) { return new IsolatedStorageFileStream(path, mode, access, share, this); }
-        public IsolatedStorageFileStream CreateFile(string path) { return OpenFile(path, FileMode.Create); }
 
         public string[] GetFileNames() { return GetFileNames("*"); }
         public string[] GetFileNames(string searchPattern)
@@ -68,7 +66,6 @@ namespace System.IO.IsolatedStorage
 
         public string[] GetDirectoryNames() { return Directory.GetDirectories(root).Select(Path.GetFileName).ToArray(); }
         public string[] GetDirectoryNames(string searchPattern) { return Directory.GetDirectories(root, searchPattern).Select(Path.GetFileName).ToArray(); }
-        public long AvailableFreeSpace { get { return long.MaxValue; } }
         public void Remove() { Directory.Delete(root, true); }
         public void Dispose() { }
     }

@@ -20,7 +20,6 @@ namespace System.Windows
 
     public class DataTemplate : FrameworkTemplate
     {
-        public DependencyObject LoadContent() { return Build(); }
     }
 
     public class Setter
@@ -36,7 +35,6 @@ namespace System.Windows
         public Style(Type targetType) : this() { TargetType = targetType; }
         public Type TargetType { get; set; }
         public List<Setter> Setters { get; private set; }
-        public Style BasedOn { get; set; }
     }
 
     public class ResourceDictionary : Dictionary<object, object>
@@ -47,7 +45,6 @@ namespace System.Windows
             get { return TryGetValue(key, out var value) ? value : null; }
             set { base[key] = value; }
         }
-        public Collection<ResourceDictionary> MergedDictionaries { get; } = new Collection<ResourceDictionary>();
         public Uri Source { get; set; }
     }
 }
@@ -56,14 +53,12 @@ namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
     public enum SelectionMode { Single, Multiple, Extended }
-    public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
     public class ControlTemplate : FrameworkTemplate
     {
         public Type TargetType { get; set; }
     }
 
-    public class ItemsPanelTemplate : FrameworkTemplate { }
 
     public class Control : FrameworkElement
     {
@@ -85,8 +80,6 @@ namespace System.Windows.Controls
         public Thickness Padding { get; set; }
         public Thickness BorderThickness { get; set; }
         public Brush BorderBrush { get; set; }
-        public HorizontalAlignment HorizontalContentAlignment { get; set; }
-        public VerticalAlignment VerticalContentAlignment { get; set; }
         protected object DefaultStyleKey { get; set; }
 
         public event DependencyPropertyChangedEventHandler IsEnabledChanged;

@@ -35,8 +35,6 @@ namespace System.Windows.Controls
         public IEnumerable ItemsSource { get { return (IEnumerable)GetValue(ItemsSourceProperty); } set { SetValue(ItemsSourceProperty, value); } }
         public DataTemplate ItemTemplate { get { return (DataTemplate)GetValue(ItemTemplateProperty); } set { SetValue(ItemTemplateProperty, value); } }
         public ItemCollection Items { get; private set; }
-        public ItemsPanelTemplate ItemsPanel { get; set; }
-        public string DisplayMemberPath { get; set; }
 
         /// <summary>The item containers, in order.</summary>
         internal IReadOnlyList<FrameworkElement> Containers { get { return containers; } }
@@ -135,10 +133,5 @@ namespace System.Windows.Controls
     {
         public SelectionMode SelectionMode { get; set; }
         public void ScrollIntoView(object item) { }
-    }
-
-    public class ListBoxItem : ContentControl
-    {
-        public bool IsSelected { get; set; }
     }
 }

@@ -20,12 +20,10 @@ namespace System.Windows.Controls
         public bool AutoPlay { get; set; } = true;
         public TimeSpan Position { get; set; }
         public Stretch Stretch { get; set; }
-        public double Volume { get; set; } = 0.5;
         public MediaElementState CurrentState { get { return state; } }
 
         public event RoutedEventHandler CurrentStateChanged;
         public event RoutedEventHandler MediaOpened;
-        public event RoutedEventHandler MediaEnded;
         public event EventHandler<ExceptionRoutedEventArgs> MediaFailed;
 
         public void SetSource(Stream stream)

@@ -29,7 +29,6 @@ namespace System.Windows.Controls
     }
 
     public class RowDefinition { public GridLength Height { get; set; } }
-    public class ColumnDefinition { public GridLength Width { get; set; } }
 
     public struct GridLength
     {
@@ -39,13 +38,7 @@ namespace System.Windows.Controls
 
     public class Grid : Panel
     {
-        public static readonly DependencyProperty RowProperty = DependencyProperty.RegisterAttached("Row", typeof(int), typeof(Grid), new PropertyMetadata(0));
-        public static readonly DependencyProperty ColumnProperty = DependencyProperty.RegisterAttached("Column", typeof(int), typeof(Grid), new PropertyMetadata(0));
         public Collection<RowDefinition> RowDefinitions { get; } = new Collection<RowDefinition>();
-        public Collection<ColumnDefinition> ColumnDefinitions { get; } = new Collection<ColumnDefinition>();
-        public static void SetRow(UIElement element, int value) { element.SetValue(RowProperty, value); }
-        public static int GetRow(UIElement element) { return (int)element.GetValue(RowProperty); }
-        public static void SetColumn(UIElement element, int value) { element.SetValue(ColumnProperty, value); }
     }
 
     public class StackPanel : Panel
@@ -53,7 +46,6 @@ namespace System.Windows.Controls
         public Orientation Orientation { get; set; }
     }
 
-    public class Canvas : Panel { }
 
     public class Border : FrameworkElement
     {
@@ -106,19 +98,9 @@ namespace System.Windows.Controls
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value ?? ""); } }
         public int SelectionStart { get; set; }
         public int SelectionLength { get; set; }
-        public bool AcceptsReturn { get; set; }
-        public bool IsReadOnly { get; set; }
-        public int MaxLength { get; set; }
         public TextWrapping TextWrapping { get; set; }
-        public InputScope InputScope { get; set; }
         public event TextChangedEventHandler TextChanged;
         public void Select(int start, int length) { SelectionStart = start; SelectionLength = length; }
-        public void SelectAll() { }
-    }
-
-    public class PasswordBox : Control
-    {
-        public string Password { get; set; }
     }
 
     public enum ClickMode { Release, Press, Hover }
@@ -144,12 +126,6 @@ namespace System.Windows.Controls
 
     public class Button : ButtonBase { }
 
-    public class HyperlinkButton : ButtonBase
-    {
-        public Uri NavigateUri { get; set; }
-        public string TargetName { get; set; }
-    }
-
     public class ToggleButton : ButtonBase
     {
         public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool?), typeof(ToggleButton), new PropertyMetadata(false, (d, e) => ((ToggleButton)d).CheckedChanged((bool?)e.NewValue)));
@@ -171,7 +147,6 @@ namespace System.Windows.Controls
     }
 
     public class CheckBox : ToggleButton { }
-    public class RadioButton : ToggleButton { public string GroupName { get; set; } }
 
     public sealed class Image : FrameworkElement
     {
@@ -186,15 +161,12 @@ namespace System.Windows.Controls
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(double), typeof(ProgressBar), new PropertyMetadata(0.0));
         public double Value { get { return (double)GetValue(ValueProperty); } set { SetValue(ValueProperty, value); } }
-        public double Minimum { get; set; }
         public double Maximum { get; set; } = 100;
         public bool IsIndeterminate { get; set; }
     }
 
     public class ScrollViewer : ContentControl
     {
-        public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
         public double ScrollableHeight { get { return 0; } }
         public void ScrollToVerticalOffset(double offset) { }
     }
@@ -212,8 +184,6 @@ namespace System.Windows.Controls.Primitives
 
         public UIElement Child { get { return child; } set { Adopt(child, value); child = value; } }
         public bool IsOpen { get { return (bool)GetValue(IsOpenProperty); } set { SetValue(IsOpenProperty, value); } }
-        public double HorizontalOffset { get; set; }
-        public double VerticalOffset { get; set; }
         public event EventHandler Opened;
         public event EventHandler Closed;
 
@@ -253,16 +223,6 @@ namespace System.Windows.Documents
     public sealed class Run : Inline { public string Text { get; set; } }
     public sealed class LineBreak : Inline { }
     public sealed class InlineCollection : Collection<Inline> { }
-}
-
-namespace System.Windows.Input
-{
-    public enum InputScopeNameValue { Default, TelephoneNumber, Text, Chat, EmailNameOrAddress, Number, Url }
-    public class InputScopeName { public InputScopeNameValue NameValue { get; set; } }
-    public class InputScope
-    {
-        public List<InputScopeName> Names { get; } = new List<InputScopeName>();
-    }
 }
 
 namespace System.Windows

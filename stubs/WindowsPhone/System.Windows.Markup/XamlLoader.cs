@@ -348,7 +348,6 @@ namespace System.Windows.Markup
                     break;
                 case Documents.Run run: run.Text = (string)content; break;
                 case Storyboard storyboard: storyboard.Children.Add((Timeline)content); break;
-                case DoubleAnimationUsingKeyFrames doubles: doubles.KeyFrames.Add((DoubleKeyFrame)content); break;
                 case ObjectAnimationUsingKeyFrames objects: objects.KeyFrames.Add((ObjectKeyFrame)content); break;
                 case Style style:
                     var setter = (Setter)content;

@@ -12,18 +12,12 @@ namespace System.Windows.Media.Animation
     {
         public KeyTime(TimeSpan timeSpan) { TimeSpan = timeSpan; }
         public TimeSpan TimeSpan { get; private set; }
-        public static KeyTime FromTimeSpan(TimeSpan timeSpan) { return new KeyTime(timeSpan); }
     }
 
-    public enum FillBehavior { HoldEnd, Stop }
-    public enum ClockState { Active, Filling, Stopped }
 
     public abstract class Timeline : DependencyObject
     {
         public Duration Duration { get; set; }
-        public TimeSpan? BeginTime { get; set; }
-        public bool AutoReverse { get; set; }
-        public FillBehavior FillBehavior { get; set; }
         public event EventHandler Completed;
         internal void RaiseCompleted() { Completed?.Invoke(this, EventArgs.Empty); }
 
@@ -31,32 +25,14 @@ namespace System.Windows.Media.Animation
         internal virtual object FinalValue { get { return DependencyProperty.UnsetValue; } }
     }
 
-    public class EasingFunctionBase { }
-    public class ExponentialEase : EasingFunctionBase { public double Exponent { get; set; } }
-    public class CubicEase : EasingFunctionBase { }
 
     public class DoubleAnimation : Timeline
     {
         public double? From { get; set; }
         public double? To { get; set; }
-        public EasingFunctionBase EasingFunction { get; set; }
         internal override object FinalValue { get { return To.HasValue ? (object)To.Value : DependencyProperty.UnsetValue; } }
     }
 
-    public abstract class DoubleKeyFrame : DependencyObject { public double Value { get; set; } public KeyTime KeyTime { get; set; } }
-    public class EasingDoubleKeyFrame : DoubleKeyFrame { public EasingFunctionBase EasingFunction { get; set; } }
-    public class LinearDoubleKeyFrame : DoubleKeyFrame { }
-    public class DiscreteDoubleKeyFrame : DoubleKeyFrame { }
-    public class SplineDoubleKeyFrame : DoubleKeyFrame { }
-
-    public class DoubleAnimationUsingKeyFrames : Timeline
-    {
-        public Collection<DoubleKeyFrame> KeyFrames { get; } = new Collection<DoubleKeyFrame>();
-        internal override object FinalValue
-        {
-            get { var last = KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).LastOrDefault(); return last != null ? (object)last.Value : DependencyProperty.UnsetValue; }
-        }
-    }
 
     public abstract class ObjectKeyFrame : DependencyObject { public object Value { get; set; } public KeyTime KeyTime { get; set; } }
     public class DiscreteObjectKeyFrame : ObjectKeyFrame { }
@@ -80,12 +56,8 @@ namespace System.Windows.Media.Animation
         internal FrameworkElement NameScope { get; set; }
 
         public static void SetTargetName(Timeline element, string name) { lock (targets) { targets.TryGetValue(element, out var t); targets[element] = (name, t.Property, t.Target); } }
-        public static string GetTargetName(Timeline element) { lock (targets) return targets.TryGetValue(element, out var t) ? t.Name : null; }
         public static void SetTargetProperty(Timeline element, PropertyPath path) { lock (targets) { targets.TryGetValue(element, out var t); targets[element] = (t.Name, path?.Path, t.Target); } }
-        public static PropertyPath GetTargetProperty(Timeline element) { lock (targets) return targets.TryGetValue(element, out var t) && t.Property != null ? new PropertyPath(t.Property) : null; }
-        public static void SetTarget(Timeline timeline, DependencyObject target) { lock (targets) { targets.TryGetValue(timeline, out var t); targets[timeline] = (t.Name, t.Property, target); } }
 
-        public ClockState GetCurrentState() { return ClockState.Stopped; }
 
         public void Begin()
         {
@@ -99,8 +71,6 @@ namespace System.Windows.Media.Animation
 
         public void Stop() { }
         public void Pause() { }
-        public void Resume() { }
-        public void SkipToFill() { }
 
         void Apply(Timeline child)
         {

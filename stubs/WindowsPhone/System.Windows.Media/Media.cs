@@ -82,13 +82,8 @@ namespace System.Windows.Media
         public Color Color { get; set; }
     }
 
-    public abstract class Transform : DependencyObject { }
-    public class CompositeTransform : Transform { public double TranslateX { get; set; } public double TranslateY { get; set; } }
-    public class TranslateTransform : Transform { public double X { get; set; } public double Y { get; set; } }
-    public class ScaleTransform : Transform { public double ScaleX { get; set; } = 1; public double ScaleY { get; set; } = 1; }
-    public abstract class Projection : DependencyObject { }
-    public class PlaneProjection : Projection { public double RotationY { get; set; } }
 
+    public abstract class Transform : DependencyObject { }
     public abstract class ImageSource : DependencyObject { }
 }
 
@@ -125,7 +120,6 @@ namespace System.Windows.Media.Imaging
         public BitmapCreateOptions CreateOptions { get; set; }
         public event EventHandler<RoutedEventArgs> ImageOpened;
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
-        public event EventHandler<DownloadProgressEventArgs> DownloadProgress;
 
         /// <summary>Opens the uri as the phone would: a resource of the app or a file of the device; web images are fetched.</summary>
         public Uri UriSource
@@ -176,7 +170,6 @@ namespace System.Windows.Media.Imaging
         }
     }
 
-    public class DownloadProgressEventArgs : EventArgs { public int Progress { get; set; } }
 
     public sealed class WriteableBitmap : BitmapSource
     {
@@ -190,8 +183,6 @@ namespace System.Windows.Media.Imaging
             Bytes = source?.Bytes;
         }
 
-        public int[] Pixels { get { return new int[PixelWidth * PixelHeight]; } }
-        public void Invalidate() { }
     }
 
     public static class Extensions
@@ -202,6 +193,5 @@ namespace System.Windows.Media.Imaging
             if (bitmap.Bytes != null) targetStream.Write(bitmap.Bytes, 0, bitmap.Bytes.Length);
         }
 
-        public static void LoadJpeg(this WriteableBitmap bitmap, Stream sourceStream) { bitmap.SetSource(sourceStream); }
     }
 }

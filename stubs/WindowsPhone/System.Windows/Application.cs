@@ -55,12 +55,6 @@ namespace System.Windows
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
         public event EventHandler Exit;
 
-        /// <summary>Ends the app (as the OS does after Closing).</summary>
-        public void Terminate() { Terminated?.Invoke(this, EventArgs.Empty); }
-
-        /// <summary>Told when the app asked to end (the phone program listens).</summary>
-        internal static event EventHandler Terminated;
-
         internal static void RaiseUnhandled(Exception e)
         {
             var args = new ApplicationUnhandledExceptionEventArgs(e, false);
@@ -87,7 +81,7 @@ namespace System.Windows
 
 namespace System.Windows.Interop
 {
-    public class Settings { public bool EnableFrameRateCounter { get; set; } public bool EnableRedrawRegions { get; set; } }
+    public class Settings { public bool EnableFrameRateCounter { get; set; } }
     public class SilverlightHost { public Settings Settings { get; } = new Settings(); }
 }
 

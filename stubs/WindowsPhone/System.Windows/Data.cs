@@ -54,7 +54,6 @@ namespace System.Windows.Data
         }
 
         public Binding ParentBinding { get; private set; }
-        public object DataItem { get { return Source; } }
 
         object Source
         {
@@ -149,14 +148,6 @@ namespace System.Windows.Data
                 value = ParentBinding.Converter.ConvertBack(value, info.PropertyType, ParentBinding.ConverterParameter, CultureInfo.CurrentCulture);
             }
             info.SetValue(owner, ValueConversion.To(value, info.PropertyType));
-        }
-    }
-
-    public static class BindingOperations
-    {
-        public static BindingExpressionBase SetBinding(DependencyObject target, DependencyProperty dp, BindingBase binding)
-        {
-            return ((FrameworkElement)target).SetBinding(dp, (Binding)binding);
         }
     }
 

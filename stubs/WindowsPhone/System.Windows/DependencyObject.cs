@@ -118,14 +118,6 @@ namespace System.Windows
             Changed(dp, old, value);
         }
 
-        public void ClearValue(DependencyProperty dp)
-        {
-            object old = GetValue(dp);
-            values.Remove(dp);
-            bindings.Remove(dp);
-            Changed(dp, old, GetValue(dp));
-        }
-
         void Changed(DependencyProperty dp, object old, object value)
         {
             if (Equals(old, value)) return;

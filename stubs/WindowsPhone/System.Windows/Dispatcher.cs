@@ -79,25 +79,4 @@ namespace System.Windows.Threading
             }
         }
     }
-
-    public class DispatcherTimer
-    {
-        Timer timer;
-        public TimeSpan Interval { get; set; }
-        public bool IsEnabled { get { return timer != null; } }
-        public event EventHandler Tick;
-
-        public void Start()
-        {
-            Stop();
-            timer = new Timer(_ => Deployment.Current.Dispatcher.BeginInvoke(() => { if (timer != null) Tick?.Invoke(this, EventArgs.Empty); }),
-                              null, Interval, Interval);
-        }
-
-        public void Stop()
-        {
-            timer?.Dispose();
-            timer = null;
-        }
-    }
 }

@@ -52,16 +52,10 @@ namespace System.Windows
         public T NewValue { get; private set; }
     }
 
-    public delegate void RoutedPropertyChangedEventHandler<T>(object sender, RoutedPropertyChangedEventArgs<T> e);
 
     public class ExceptionRoutedEventArgs : RoutedEventArgs
     {
         public Exception ErrorException { get; set; }
-    }
-
-    public class SizeChangedEventArgs : RoutedEventArgs
-    {
-        public Size NewSize { get; set; }
     }
 
     public abstract class UIElement : DependencyObject
@@ -73,14 +67,8 @@ namespace System.Windows
         public Visibility Visibility { get { return (Visibility)GetValue(VisibilityProperty); } set { SetValue(VisibilityProperty, value); } }
         public double Opacity { get { return (double)GetValue(OpacityProperty); } set { SetValue(OpacityProperty, value); } }
         public bool IsHitTestVisible { get { return (bool)GetValue(IsHitTestVisibleProperty); } set { SetValue(IsHitTestVisibleProperty, value); } }
-        public Transform RenderTransform { get; set; }
-        public Projection Projection { get; set; }
-        public Size DesiredSize { get { return new Size(); } }
 
         public void UpdateLayout() { }
-        public void InvalidateArrange() { }
-        public void InvalidateMeasure() { }
-        public void Measure(Size availableSize) { }
     }
 
     public class FrameworkElement : UIElement
@@ -107,10 +95,6 @@ namespace System.Windows
         public object Tag { get { return GetValue(TagProperty); } set { SetValue(TagProperty, value); } }
         public double Width { get { return (double)GetValue(WidthProperty); } set { SetValue(WidthProperty, value); } }
         public double Height { get { return (double)GetValue(HeightProperty); } set { SetValue(HeightProperty, value); } }
-        public double ActualWidth { get { return double.IsNaN(Width) ? 480 : Width; } }
-        public double ActualHeight { get { return double.IsNaN(Height) ? 800 : Height; } }
-        public double MinHeight { get; set; }
-        public double MaxHeight { get; set; } = double.PositiveInfinity;
         public Thickness Margin { get { return (Thickness)GetValue(MarginProperty); } set { SetValue(MarginProperty, value); } }
         public HorizontalAlignment HorizontalAlignment { get { return (HorizontalAlignment)GetValue(HorizontalAlignmentProperty); } set { SetValue(HorizontalAlignmentProperty, value); } }
         public VerticalAlignment VerticalAlignment { get { return (VerticalAlignment)GetValue(VerticalAlignmentProperty); } set { SetValue(VerticalAlignmentProperty, value); } }
@@ -125,8 +109,6 @@ namespace System.Windows
 
         public event RoutedEventHandler Loaded;
         public event RoutedEventHandler Unloaded;
-        public event EventHandler LayoutUpdated;
-        public event SizeChangedEventHandler SizeChanged;
 
         internal override DependencyObject InheritanceParent { get { return Parent; } }
 
@@ -251,5 +233,4 @@ namespace System.Windows
         }
     }
 
-    public delegate void SizeChangedEventHandler(object sender, SizeChangedEventArgs e);
 }

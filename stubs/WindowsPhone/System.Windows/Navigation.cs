@@ -15,7 +15,6 @@ namespace System.Windows.Navigation
         public object Content { get; private set; }
         public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; internal set; }
-        public bool IsNavigationInitiator { get { return true; } }
     }
 
     public class NavigatingCancelEventArgs : CancelEventArgs
@@ -23,7 +22,6 @@ namespace System.Windows.Navigation
         public NavigatingCancelEventArgs(Uri uri, NavigationMode mode) { Uri = uri; NavigationMode = mode; }
         public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; private set; }
-        public bool IsCancelable { get { return true; } }
     }
 
     public class NavigationFailedEventArgs : EventArgs
