@@ -225,18 +225,12 @@ namespace System.Windows.Markup
         {
             if (name.Contains('.'))
             {
-                // Attached properties: Storyboard targets, else a registered attached property.
-                var owner = name.Substring(0, name.IndexOf('.'));
-                var property = name.Substring(name.IndexOf('.') + 1);
-                if (owner == "Storyboard" && target is Timeline timeline)
+                // Attached properties: only the Storyboard targets are kept (Grid.Row and the like are presentation).
+                if (target is Timeline timeline)
                 {
-                    if (property == "TargetName") Storyboard.SetTargetName(timeline, value);
-                    else if (property == "TargetProperty") Storyboard.SetTargetProperty(timeline, new PropertyPath(value));
-                    return;
+                    if (name == "Storyboard.TargetName") Storyboard.SetTargetName(timeline, value);
+                    else if (name == "Storyboard.TargetProperty") Storyboard.SetTargetProperty(timeline, new PropertyPath(value));
                 }
-                var ownerType = Resolve(element.GetDefaultNamespace() + owner);
-                var attached = ownerType != null ? DependencyProperty.Find(ownerType, property) : null;
-                if (attached != null && target is DependencyObject d) TrySet(() => d.SetValue(attached, Convert(value, attached.PropertyType, context)));
                 return;
             }
             var type = target.GetType();

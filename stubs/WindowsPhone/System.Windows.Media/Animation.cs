@@ -14,25 +14,24 @@ namespace System.Windows.Media.Animation
         public TimeSpan TimeSpan { get; private set; }
     }
 
-
     public abstract class Timeline : DependencyObject
     {
         public Duration Duration { get; set; }
         public event EventHandler Completed;
         internal void RaiseCompleted() { Completed?.Invoke(this, EventArgs.Empty); }
 
+        /// <summary>Storyboard.TargetName and Storyboard.TargetProperty of this timeline.</summary>
+        internal string TargetName, TargetProperty;
+
         /// <summary>The value the timeline leaves on its target, or UnsetValue.</summary>
         internal virtual object FinalValue { get { return DependencyProperty.UnsetValue; } }
     }
 
-
     public class DoubleAnimation : Timeline
     {
-        public double? From { get; set; }
         public double? To { get; set; }
         internal override object FinalValue { get { return To.HasValue ? (object)To.Value : DependencyProperty.UnsetValue; } }
     }
-
 
     public abstract class ObjectKeyFrame : DependencyObject { public object Value { get; set; } public KeyTime KeyTime { get; set; } }
     public class DiscreteObjectKeyFrame : ObjectKeyFrame { }
@@ -48,16 +47,13 @@ namespace System.Windows.Media.Animation
 
     public sealed class Storyboard : Timeline
     {
-        static readonly Dictionary<Timeline, (string Name, string Property, DependencyObject Target)> targets = new Dictionary<Timeline, (string, string, DependencyObject)>();
-
         public Collection<Timeline> Children { get; } = new Collection<Timeline>();
 
         /// <summary>The element whose names the children's TargetName look up (set by the XAML loader).</summary>
         internal FrameworkElement NameScope { get; set; }
 
-        public static void SetTargetName(Timeline element, string name) { lock (targets) { targets.TryGetValue(element, out var t); targets[element] = (name, t.Property, t.Target); } }
-        public static void SetTargetProperty(Timeline element, PropertyPath path) { lock (targets) { targets.TryGetValue(element, out var t); targets[element] = (t.Name, path?.Path, t.Target); } }
-
+        public static void SetTargetName(Timeline element, string name) { element.TargetName = name; }
+        public static void SetTargetProperty(Timeline element, PropertyPath path) { element.TargetProperty = path?.Path; }
 
         public void Begin()
         {
@@ -74,13 +70,11 @@ namespace System.Windows.Media.Animation
 
         void Apply(Timeline child)
         {
-            (string Name, string Property, DependencyObject Target) t;
-            lock (targets) if (!targets.TryGetValue(child, out t)) return;
             var value = child.FinalValue;
-            if (value == DependencyProperty.UnsetValue || t.Property == null) return;
-            var target = t.Target ?? (t.Name != null ? NameScope?.FindName(t.Name) as DependencyObject : NameScope);
+            if (value == DependencyProperty.UnsetValue || child.TargetProperty == null) return;
+            var target = child.TargetName != null ? NameScope?.FindName(child.TargetName) as DependencyObject : NameScope;
             // Only plain property paths such as "(UIElement.Visibility)" or "Opacity" are applied.
-            var path = t.Property.Trim('(', ')');
+            var path = child.TargetProperty.Trim('(', ')');
             if (target == null || path.Contains(")")) return;
             var dp = DependencyProperty.Find(target.GetType(), path.Substring(path.LastIndexOf('.') + 1));
             if (dp != null) target.SetValue(dp, ValueConversion.To(value, dp.PropertyType));

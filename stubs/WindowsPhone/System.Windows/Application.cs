@@ -53,7 +53,6 @@ namespace System.Windows
         }
 
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
-        public event EventHandler Exit;
 
         internal static void RaiseUnhandled(Exception e)
         {

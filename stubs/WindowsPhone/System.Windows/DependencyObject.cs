@@ -63,11 +63,6 @@ namespace System.Windows
             return dp;
         }
 
-        public static DependencyProperty RegisterAttached(string name, Type propertyType, Type ownerType, PropertyMetadata defaultMetadata)
-        {
-            return Register(name, propertyType, ownerType, defaultMetadata);
-        }
-
         /// <summary>Finds the property registered by name on the type or one of its bases.</summary>
         internal static DependencyProperty Find(Type type, string name)
         {
