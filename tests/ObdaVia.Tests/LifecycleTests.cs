@@ -64,10 +64,12 @@ namespace ObdaVia.Tests
             Phones.Run(server, receiver, Register("rita"));
             Phones.Run(server, sender, Register("sam") + "tap new\ntype Recipients rita\ntap attach\nphoto " + photo + "\ntype PART_TextBlock look\ntap send\nwait 1\n");
 
-            var output = Phones.Run(server, receiver, "tap sync\nwait 1\ntap sam\nwait 1\ntap Image:\nwait 1\ndeactivate\nactivate\n");
+            var output = Phones.Run(server, receiver, "tap sync\nwait 1\ntap sam\nwait 1\ntap Image:\nwait 1\ndeactivate\nactivate\nback\n");
             var resumed = output.Substring(output.IndexOf("> activate", StringComparison.Ordinal));
             Assert.Contains("=== ImagePage", resumed);
             Assert.Contains("(picture, 400 bytes)", resumed);
+            // Back on the restored discussion page, its messages are shown again.
+            Assert.Matches(@"=== DiscussionPage ===[^=]*button: look", Phones.Last(resumed));
             var settings = File.ReadAllText(Path.Combine(receiver, "IsolatedStore", "__ApplicationSettings"));
             Assert.DoesNotContain("DiscussionId", settings);
 

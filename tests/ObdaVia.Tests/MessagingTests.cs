@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ObdaVia.Tests
@@ -57,7 +59,7 @@ namespace ObdaVia.Tests
         {
             string alice = Name("a"), bob = Name("b"), carol = Name("c");
             var bobDevice = Register(server, bob);
-            Register(server, carol);
+            var carolDevice = Register(server, carol);
             var output = Phones.Run(server, Register(server, alice), Compose(bob + " " + carol, "hi group", "expect Send as a group\nanswer 1\n")
                 + "tap new\ntap contacts\ntap 1\ntap contacts\ntap 1\ntap contacts\ntap 2\nback\ntap new\ntap contacts\ntap 1", "--no-push");
             Assert.Contains(bob + ", " + carol + "\n  hi group", output);
@@ -67,10 +69,15 @@ namespace ObdaVia.Tests
             Assert.Equal(3, picks.Count(s => s.Contains("=== ComposePage") && s.Contains("Recipients: " + bob + "\n")));
             Assert.Contains("Recipients: " + bob + " " + carol + "\n", Steps(output, "tap 2").Single());
 
-            output = Phones.Run(server, bobDevice, "expect hi group\nshow\ntap 1", "--no-push");
+            // With the group open on bob's phone, carol's reply arrives and shows her name at once.
+            var opened = Task.Run(() => Phones.Run(server, bobDevice, "expect hi group\nshow\ntap 1\nexpect g from carol", "--no-push"));
+            Thread.Sleep(2000);
+            Phones.Run(server, carolDevice, "expect hi group\ntap 1\ntype PART_TextBlock g from carol\ntap send\nwait 1", "--no-push");
+            output = opened.Result;
             Assert.Contains(alice + ", " + carol + "\n  hi group", Steps(output, "show").Single());
             Assert.Single(Regex.Matches(Steps(output, "show").Single(), "hi group"));
-            Assert.Matches(alice + @"\n\s+\[\d+\] button: hi group", Phones.Last(output));
+            Assert.Matches(alice + @"\n\s+\[\d+\] button: hi group", Steps(output, "tap 1").Single());
+            Assert.Matches(carol + @"\n\s+\[\d+\] button: g from carol", Phones.Last(output));
         }
 
         [Fact]
@@ -112,10 +119,14 @@ namespace ObdaVia.Tests
             var aliceDevice = MessagingTests.Register(server, alice);
             var output = Phones.Run(server, aliceDevice, "tap new\ntype Recipients " + nobody + "\ntype PART_TextBlock lost\ntap send\nwait 1\n"
                 + "type PART_TextBlock \ntype Recipients " + bob + "\ntap send\nwait 1\ntype Recipients \ntype PART_TextBlock x\ntap send\nwait 1\nback\n"
-                + MessagingTests.Compose(bob + " " + nobody, "mixed", "expect Send as a group\nanswer 2\n") + "tap 1\nback\ntap 2", "--no-push");
+                + MessagingTests.Compose(bob + " " + nobody, "mixed", "expect Send as a group\nanswer 2\n") + "tap 1\nback\ntap 2\nback\n"
+                + "tap new\ntype PART_TextBlock lone\ntap send\nwait 1\nback\ntap new\ntype Recipients " + bob + "\ntap send\nwait 1", "--no-push");
             Assert.Contains("Invalid recipient nickname", MessagingTests.Steps(output, "tap send").First());
             Assert.DoesNotContain(nobody, MessagingTests.Steps(output, "back").First());
             Assert.Equal(2, Regex.Matches(server.Requests, "send_message").Count);
+            // A field never typed in on a new compose page sends nothing, throws nothing and leaves no progress.
+            Assert.DoesNotContain("\n!", output);
+            Assert.DoesNotContain("sending...", MessagingTests.Steps(output, "wait 1").Last());
             // The mixed send: bob's message has its server id, nobody's is marked unsent.
             var opened = MessagingTests.Steps(output, "tap 1").Concat(MessagingTests.Steps(output, "tap 2")).ToList();
             Assert.Contains("(red)\n  [2] button: mixed", opened.Single(s => s.Contains("\n" + nobody + "\n")));

@@ -178,8 +178,10 @@ namespace ObdaVia.View
             {
                 case AnimationType.SlideDownAnimator:
                 case AnimationType.TurnstileForwardInAnimator:
+                case AnimationType.TurnstileBackwardInAnimator:
                     // Both the slide-down and the turnstile-forward transitions mean the page is
                     // now in view, so the view model is told it can start its work.
+                    // So does the turnstile-backward one, by which a page restored after activation comes back.
                     Messenger.Default.Send<object>(this, "Discussion_Loaded");
                     break;
             }

@@ -840,6 +840,7 @@ namespace ObdaVia.ViewModel
                                 Guid = guid,
                                 FileTime = fileTime,
                                 Body = body,
+                                IsGroup = GroupId != null,
                                 From = nickname
                             };
                         else
@@ -850,6 +851,7 @@ namespace ObdaVia.ViewModel
                                 Guid = guid,
                                 FileTime = fileTime,
                                 Body = body,
+                                IsGroup = GroupId != null,
                                 From = nickname
                             };
                         allMessagesViewModel.Insert(0, messageViewModel);

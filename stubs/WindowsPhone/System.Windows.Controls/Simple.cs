@@ -94,7 +94,7 @@ namespace System.Windows.Controls
 
     public class TextBox : Control
     {
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata("", (d, e) => ((TextBox)d).TextChanged?.Invoke(d, new TextChangedEventArgs())));
+        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata("", (d, e) => { if (e.NewValue == null) d.SetValue(TextProperty, ""); else ((TextBox)d).TextChanged?.Invoke(d, new TextChangedEventArgs()); }));
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value ?? ""); } }
         public int SelectionStart { get; set; }
         public int SelectionLength { get; set; }
