@@ -89,18 +89,11 @@ namespace System.Windows.Controls
         }
     }
 
-    public class TextChangedEventArgs : RoutedEventArgs { }
-    public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
-
     public class TextBox : Control
     {
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata("", (d, e) => { if (e.NewValue == null) d.SetValue(TextProperty, ""); else ((TextBox)d).TextChanged?.Invoke(d, new TextChangedEventArgs()); }));
-        public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value ?? ""); } }
-        public int SelectionStart { get; set; }
-        public int SelectionLength { get; set; }
-        public TextWrapping TextWrapping { get; set; }
-        public event TextChangedEventHandler TextChanged;
-        public void Select(int start, int length) { SelectionStart = start; SelectionLength = length; }
+        /// <summary>A null Text, from a binding or the setter, is held as "" (a TextBox never holds null).</summary>
+        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(TextBox), new PropertyMetadata("", (d, e) => { if (e.NewValue == null) d.SetValue(TextProperty, ""); }));
+        public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
     }
 
     public enum ClickMode { Release, Press, Hover }
