@@ -133,9 +133,11 @@ namespace TELSALIA.Controls
 
             if (callback != null)
             {
-                callback();
-                // Cleared after running so each callback fires at most once per show.
+                // Cleared before running so each callback fires at most once per show, and a
+                // callback that shows the HUD again keeps the new show's callback.
+                HUDCallback done = callback;
                 callback = null;
+                done();
             }
         }
 

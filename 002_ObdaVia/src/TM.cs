@@ -378,7 +378,7 @@ namespace ObdaVia
 							
 							// The channel URI is escaped before it goes into the query string of
 							// the registration request.
-							string channelUri = Uri.EscapeUriString (uri.ToString ());
+							string channelUri = Uri.EscapeDataString (uri.ToString ());
             
 										Uri requestUri = new Uri (RemoteServices ["register_device"].Value + "?DEVICEID=" + DeviceId
 										                          + "&DEVICETOKEN=" + channelUri
@@ -601,6 +601,7 @@ namespace ObdaVia
 						} catch (Exception ex) {
 								Default.HideProgressIndicator ();
 								Log.Show (Logs.Exception, ex.Message);
+								rs.WebResponse.Close ();
 
 								if (null != rs.RequestCallback) {
 										rs.RequestCallback.WebRequestEnded (rs.WebRequest.RequestUri, null);										
@@ -615,7 +616,7 @@ namespace ObdaVia
 				{
 						Model.Service service = Default.RemoteServices ["commit"];
 						Uri requestUri = new Uri (service.Value + "?DEVICEID=" + Default.DeviceId
-						                          + "&USERNAME=" + ViewModelLocator.UserStatic.Nickname
+						                          + "&USERNAME=" + Uri.EscapeDataString (ViewModelLocator.UserStatic.Nickname)
 						                          + "&LAST_MESSAGE_ID=" + lastRemoteId);
 										
 										BeginWebRequest (requestUri, null, false);
@@ -625,7 +626,7 @@ namespace ObdaVia
 				{
 						Model.Service service = Default.RemoteServices ["commit_attachment"];
 						Uri requestUri = new Uri (service.Value + "?DEVICEID=" + Default.DeviceId
-						                          + "&USERNAME=" + ViewModelLocator.UserStatic.Nickname
+						                          + "&USERNAME=" + Uri.EscapeDataString (ViewModelLocator.UserStatic.Nickname)
 						                          + "&ATTACHMENT=" + attachment);
 										
 										BeginWebRequest (requestUri, null, false);
@@ -643,9 +644,14 @@ namespace ObdaVia
 						parameters ["USERNAME"] = ViewModelLocator.UserStatic.Nickname;
 						parameters ["UUID[]"] = uuids;
 
-						// Fire-and-forget: the completion result is ignored and no progress is
-						// shown.
-						webRequest.PostMultiPartAsync (parameters, asyncResult => {}, null, null);
+						// Fire-and-forget: the response is only closed, whatever the result, and no
+						// progress is shown.
+						webRequest.PostMultiPartAsync (parameters, asyncResult => {
+								try {
+										webRequest.EndGetResponse (asyncResult).Close ();
+								} catch (Exception) {
+								}
+						}, null, null);
 				}
 
 
@@ -665,7 +671,7 @@ namespace ObdaVia
 
 						// Only one send runs at a time. A send with an empty recipient list or
 						// body just hides the indicator and sends nothing.
-						if (!SendInProgress && recipients.Length > 0 && message.Length > 0) {
+						if (!SendInProgress && !string.IsNullOrEmpty (recipients) && !string.IsNullOrEmpty (message)) {
 								Dictionary<string, object> parameters = new Dictionary<string, object> ();
 								
 								try {
@@ -789,7 +795,7 @@ namespace ObdaVia
 										});
 										Log.Show (Logs.Exception, ex.Message);
 								}	
-						} else if (message.Length == 0 || recipients.Length == 0) {													
+						} else if (string.IsNullOrEmpty (message) || string.IsNullOrEmpty (recipients)) {													
 								HideProgressIndicator ();
 						}
 				}
@@ -802,7 +808,15 @@ namespace ObdaVia
 				void MessageResponseCallback (IAsyncResult asyncResult)
 				{
 						RequestState rs = asyncResult.AsyncState as RequestState;
-						int read = rs.ResponseStream.EndRead (asyncResult);
+						int read;
+						try {
+								read = rs.ResponseStream.EndRead (asyncResult);
+						} catch (Exception e) {
+								// A broken read ends the response as an empty one.
+								Log.Show (Logs.Exception, e.Message);
+								rs.RequestData.Clear ();
+								read = 0;
+						}
 						if (read > 0) {
 								rs.RequestData.Append (Encoding.UTF8.GetString (rs.BufferRead, 0, read));						
 				rs.ResponseStream.BeginRead (rs.BufferRead, 0, RequestState.BUFFER_SIZE, MessageResponseCallback, rs);
@@ -822,12 +836,16 @@ namespace ObdaVia
 								if (null != rs.Sender) {
 										if (rs.Sender is ISendCallback && null != rs.Parameters) {
 												JsonSerializer serializer = new JsonSerializer ();
-												var result = null != stringContent
-														? serializer.Deserialize (new JsonTextReader (new StringReader (stringContent))) as JContainer
-														: null;
-												// An empty or unparsable response skips the sender
-												// callback entirely and only shows the not-sent
-												// message.
+												JContainer result = null;
+												try {
+														result = null != stringContent
+																? serializer.Deserialize (new JsonTextReader (new StringReader (stringContent))) as JContainer
+																: null;
+												} catch (JsonException e) {
+														Log.Show (Logs.Exception, e.Message);
+												}
+												// An empty, broken or unparsable response marks every
+												// message unsent and shows the not-sent message.
 												if (null != result && result.Count() > 0) {
 														bool atLeastOneMessageSent = false;
 														var local_ids = (List<string>)rs.Parameters ["LOCAL_ID[]"];
@@ -888,6 +906,8 @@ namespace ObdaVia
 				}
 														((ISendCallback)rs.Sender).SendCallback (rs.Parameters, atLeastOneMessageSent);
 												} else {
+														rs.Parameters ["REMOTE_ID[]"] = ((List<string>)rs.Parameters ["LOCAL_ID[]"]).Select (id => "-1").ToList ();
+														((ISendCallback)rs.Sender).SendCallback (rs.Parameters, false);
 														Deployment.Current.Dispatcher.SmartBeginInvoke (() =>
 				{
 														
@@ -944,12 +964,16 @@ namespace ObdaVia
 								ShowProgressIndicator (ProgressTypes.DeterminateTop, AppResources.ProgressUploading);
 								
 								webRequest.PostMultiPartAsync (parameters,  asyncResult => {		
-										WebResponse webResponse = webRequest.EndGetResponse (asyncResult);
+										try {
+												WebResponse webResponse = webRequest.EndGetResponse (asyncResult);
 					RequestState rs = new RequestState { WebRequest = webRequest, WebResponse = webResponse, ResponseStream = webResponse.GetResponseStream () }; 
 				rs.ResponseStream.BeginRead (rs.BufferRead, 0, RequestState.BUFFER_SIZE, UserImageResponseCallback, rs);
+										} catch (Exception ex) {
+												Log.Show (Logs.Exception, ex.Message);
+										}
 								
 								// The busy flag and indicator are cleared as soon as the response
-								// starts, not when it has been fully read.
+								// starts or fails, not when it has been fully read.
 								SendInProgress = false;
 								HideProgressIndicator ();										
 								}, null, ProgressIndicator.ProgressBar);
@@ -964,14 +988,20 @@ namespace ObdaVia
 		public void RemoveUserImage ()
 		{
 			Model.Service service = Default.RemoteServices ["remove_user_photo"];
-			Uri requestUri = new Uri (service.Value + "?DEVICEID=" + Default.DeviceId + "&USERNAME=" + ViewModelLocator.UserStatic.Nickname);
+			Uri requestUri = new Uri (service.Value + "?DEVICEID=" + Default.DeviceId + "&USERNAME=" + Uri.EscapeDataString (ViewModelLocator.UserStatic.Nickname));
 						
 						BeginWebRequest (requestUri, null, false);
 		}
 				void UserImageResponseCallback (IAsyncResult asyncResult)
 				{
 						RequestState rs = asyncResult.AsyncState as RequestState;
-						int read = rs.ResponseStream.EndRead (asyncResult);
+						int read;
+						try {
+								read = rs.ResponseStream.EndRead (asyncResult);
+						} catch (Exception ex) {
+								Log.Show (Logs.Exception, ex.Message);
+								read = 0;
+						}
 						if (read > 0) {											
 								rs.RequestData.Append (Encoding.UTF8.GetString (rs.BufferRead, 0, read));						
 				rs.ResponseStream.BeginRead (rs.BufferRead, 0, RequestState.BUFFER_SIZE, UserImageResponseCallback, rs);

@@ -107,16 +107,7 @@ class Service
     Reply RegisterDevice(Request r)
     {
         string device = r.Get("DEVICEID");
-        // The client puts the channel URI in the query only escaped with EscapeUriString, so an
-        // '&' of its own would split it: it is taken as all between DEVICETOKEN= and &BUNDLEID=.
         string token = r.Get("DEVICETOKEN");
-        int at = r.RawQuery.IndexOf("DEVICETOKEN=", StringComparison.Ordinal);
-        if (at >= 0)
-        {
-            at += "DEVICETOKEN=".Length;
-            int end = r.RawQuery.LastIndexOf("&BUNDLEID=", StringComparison.Ordinal);
-            token = Uri.UnescapeDataString(end > at ? r.RawQuery.Substring(at, end - at) : r.RawQuery.Substring(at));
-        }
         if (string.IsNullOrEmpty(device)) return Reply.Code("INVALID_DEVICEID");
         // Only a listener on this machine is notified.
         if (!Uri.TryCreate(token, UriKind.Absolute, out var uri) || (uri.Scheme != "http" && uri.Scheme != "https") || !uri.IsLoopback)

@@ -111,6 +111,11 @@ namespace ObdaVia.Tests
             Assert.True((DateTime.Now - again).TotalSeconds >= 1.5, "hidden by the first show's timer");
             InProcess.Settle();
             Assert.Equal((0, 1), (first, second));
+
+            // A callback that shows the HUD again keeps the new show's callback.
+            int third = 0;
+            InProcess.Ui(() => HUD.Default.Show(() => HUD.Default.Show(() => third++)));
+            Assert.True(InProcess.Within(7, () => third == 1));
         }
 
         [Fact]

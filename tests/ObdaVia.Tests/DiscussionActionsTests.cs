@@ -133,6 +133,13 @@ namespace ObdaVia.Tests
                 Assert.Contains("Server error, please try again later", After(output, "expect Server error"));
                 Assert.Contains(bob + ", " + carol, Phones.Last(output));
             }
+            // An error page for an answer keeps it too.
+            using (var answering = new Answering("<html><body>Internal error</body></html>"))
+            {
+                var output = Phones.Run(server, devices[0], "tap 1\ntap leave this group\nanswer 1\nexpect Server error\nback", "--port " + answering.Port);
+                Assert.Contains("Server error, please try again later", After(output, "expect Server error"));
+                Assert.Contains(bob + ", " + carol, Phones.Last(output));
+            }
             // No service at all: the group is left on the phone anyway.
             var left = Phones.Run(server, devices[0], "tap 1\ntap leave this group\nanswer 1\nexpect === MainPage", "--port 1");
             Assert.DoesNotContain(bob + ", " + carol, Phones.Last(left));

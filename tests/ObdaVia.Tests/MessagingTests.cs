@@ -143,6 +143,12 @@ namespace ObdaVia.Tests
             {
                 server.Start();
             }
+
+            // An answer broken off while it is read marks the message unsent, and the next send goes out.
+            using (var broken = new Answering("[{\"error_code\":\"SUC", broken: true))
+                output = Phones.Run(server, aliceDevice, "tap 2\ntype PART_TextBlock cut\ntap send\nwait 3\ntype PART_TextBlock again\ntap send\nwait 3\nshow", "--no-push --port " + broken.Port);
+            Assert.Contains("(red)\n  [2] button: again", Phones.Last(output));
+            Assert.Contains("(red)\n  [4] button: cut", Phones.Last(output));
         }
     }
 }

@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ObdaVia.Tests
@@ -66,7 +69,7 @@ namespace ObdaVia.Tests
         public StringWriter Log = new StringWriter();
         public readonly int Port = FreePort();
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
@@ -107,5 +110,45 @@ namespace ObdaVia.Tests
         public string Requests { get { lock (Log) return Log.ToString(); } }
 
         public void Dispose() { Stop(); }
+    }
+
+    /// <summary>A service that answers every request with the same body, or breaks the answer off a
+    /// second after its first bytes; a phone reaches it with the option "--port " + Port.</summary>
+    public sealed class Answering : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public readonly int Port = Server.FreePort();
+
+        public Answering(string body, bool broken = false)
+        {
+            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await listener.GetContextAsync(); }
+                    catch (Exception) { return; }
+                    _ = Task.Run(() => Answer(context, Encoding.UTF8.GetBytes(body), broken));
+                }
+            });
+        }
+
+        static void Answer(HttpListenerContext context, byte[] body, bool broken)
+        {
+            try
+            {
+                context.Request.InputStream.CopyTo(Stream.Null);
+                context.Response.ContentLength64 = body.Length + (broken ? 1000 : 0);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.OutputStream.Flush();
+                if (broken) Thread.Sleep(1000);
+                if (broken) context.Response.Abort(); else context.Response.Close();
+            }
+            catch (Exception) { }
+        }
+
+        public void Dispose() { listener.Close(); }
     }
 }

@@ -54,12 +54,13 @@ namespace ObdaVia.Tests
             var device = Phones.NewDevice();
             var output = Phones.Run(server, device, Register("yann") + "expect Notifications\nanswer 1\n");
             Assert.Contains("toast bound, tile bound", Phones.Last(output));
-            Assert.Matches("register_device\\?DEVICEID=\\w+&DEVICETOKEN=http://127.0.0.1:\\d+/ObdaViaChannel/", server.Requests);
+            // The channel URI goes into the query escaped as a whole.
+            Assert.Matches("register_device\\?DEVICEID=\\w+&DEVICETOKEN=http%3A%2F%2F127.0.0.1%3A\\d+%2FObdaViaChannel%2F&", server.Requests);
 
             int channels = Count("register_device"), fetches = Count("USERNAME=yann&LAST_MESSAGE_ID");
             var again = Task.Run(() => Phones.Run(server, device, "wait 4"));
             while (Count("register_device") == channels && !again.IsCompleted) Thread.Sleep(100);
-            var uri = Regex.Matches(server.Requests, "DEVICETOKEN=(\\S+)&").Last().Groups[1].Value;
+            var uri = Uri.UnescapeDataString(Regex.Matches(server.Requests, "DEVICETOKEN=(\\S+)&").Last().Groups[1].Value);
             Thread.Sleep(1000);
             using (var http = new HttpClient()) await http.PostAsync(uri, new StringContent("new"));
             output = await again;
@@ -92,6 +93,8 @@ namespace ObdaVia.Tests
         {
             using (var http = new HttpClient())
                 await http.GetStringAsync("http://127.0.0.1:" + server.Port + "/register_username?DEVICEID=00&USERNAME=taken&BUNDLEID=com.telsalia.obdavia");
+            // The service logs a request after answering it.
+            SpinWait.SpinUntil(() => server.Requests.Contains("DEVICEID=00&USERNAME=taken&"), 5000);
             int before = Count("/register_username");
             var output = Phones.Run(server, Phones.NewDevice(),
                 "type Nickname taken\ntap done\nexpect already taken\ntype Nickname a b\ntap done\nexpect Invalid nickname format\ntype Nickname\ntap done");
@@ -130,6 +133,12 @@ namespace ObdaVia.Tests
             Assert.Contains("registering...", After(output, "tap done"));
             Assert.Contains("Server error, please try again later", Phones.Last(output));
             Assert.Contains("=== RegisterPage ===", Phones.Last(output));
+            Assert.Contains("text box Nickname: \n", Phones.Last(output));
+
+            // An answer that is no JSON object is a server error too.
+            using (var answering = new Answering("[]"))
+                output = Phones.Run(server, Phones.NewDevice(), "type Nickname nils\ntap done\nexpect Server error", "--port " + answering.Port);
+            Assert.Contains("Server error, please try again later", Phones.Last(output));
             Assert.Contains("text box Nickname: \n", Phones.Last(output));
         }
     }

@@ -108,6 +108,10 @@ namespace ObdaVia.Tests
             var received = Phones.Run(server, bob, "wait 1\n");
             Assert.Contains("(picture, 400 bytes)", Phones.Last(received));
             Assert.Equal(400, new FileInfo(Path.Combine(bob, "IsolatedStore", "contacts", "pia.jpg")).Length);
+
+            // With no service the upload fails and its progress goes.
+            output = Phones.Run(server, alice, "tap settings\nwait 1\ntap choose picture\nphoto " + photo + "\nwait 1\n", "--port 1");
+            Assert.DoesNotContain("uploading", Phones.Last(output));
         }
 
         [Fact]

@@ -118,17 +118,17 @@ namespace ObdaVia.View
                 // page uses vertical slides.
                 if (toOrFrom.OriginalString.Contains("DiscussionPage.xaml"))
                 {
-                    // Coming back from a discussion plays the forward-out turnstile, so the list
-                    // page turns out of the way in the direction the discussion came from.
+                    // Coming back from a discussion plays the backward-in turnstile, so the list
+                    // page turns back in; going to one turns it out with the forward-out turnstile.
                     if (animationType == AnimationType.NavigateBackwardIn)
                     {
-                        TurnstileForwardOutAnimator back = new TurnstileForwardOutAnimator();
+                        TurnstileBackwardInAnimator back = new TurnstileBackwardInAnimator();
                         back.RootElement = this.LayoutRoot;
                         return back;
                     }
                     else
                     {
-                        TurnstileBackwardInAnimator back = new TurnstileBackwardInAnimator();
+                        TurnstileForwardOutAnimator back = new TurnstileForwardOutAnimator();
                         back.RootElement = this.LayoutRoot;
                         return back;
                     }
@@ -167,9 +167,9 @@ namespace ObdaVia.View
                     Messenger.Default.Send<object>(this, "Main_Loaded");
                     break;
 
-                // Returning from a discussion ends with the forward-out turnstile, from any other
+                // Returning from a discussion ends with the backward-in turnstile, from any other
                 // page with the slide-down animation.
-                case AnimationType.TurnstileForwardOutAnimator:
+                case AnimationType.TurnstileBackwardInAnimator:
                 case AnimationType.SlideDownAnimator:
 
 

@@ -39,7 +39,7 @@ namespace ObdaVia.ViewModel
             {
                 // Recipients are space-separated nicknames. The group prompt is shown only when
                 // the group capability is present and there are at least two recipients.
-                if ((TM.Default.Capabilities.Contains("ID_CAP_GROUP")) && (Recipients.Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries).Count() > 1))
+                if ((TM.Default.Capabilities.Contains("ID_CAP_GROUP")) && Recipients != null && (Recipients.Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries).Count() > 1))
                 {
                     Guide.BeginShowMessageBox(AppResources.GroupTitle, AppResources.AppBarSendAsGroup, new List<string> { AppResources.Yes, AppResources.No }, 0, MessageBoxIcon.None, (asyncResult) =>
                     {

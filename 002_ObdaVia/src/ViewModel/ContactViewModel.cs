@@ -118,11 +118,11 @@ namespace ObdaVia.ViewModel
             // Ignores completions for other contacts' images.
             if (_image == sender)
             {
-                BitmapImageExtensions.LoadAsynCompleted -= BitmapImageExtensions_LoadAsynCompleted;
                 // Caches only the server picture for the current nickname, not the local copy that
-                // finished loading first.
+                // finished loading first, and listens until that picture has come.
                 if (e != null && e.NewValue != null && e.NewValue.OriginalString == TM.Default.Urls["contacts"] + Nickname + ".jpg")
                 {
+                    BitmapImageExtensions.LoadAsynCompleted -= BitmapImageExtensions_LoadAsynCompleted;
                     IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication();
                     WriteableBitmap wbmp = new WriteableBitmap((BitmapSource)_image);
                     if (!userStore.DirectoryExists(Path.GetDirectoryName(ImagePath)))

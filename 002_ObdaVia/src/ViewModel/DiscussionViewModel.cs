@@ -582,7 +582,7 @@ namespace ObdaVia.ViewModel
                                 {
                                     _leaving = true;
 
-                                    TM.Default.BeginWebRequest(new Uri(TM.Default.RemoteServices["leave_group"].Value + "?DEVICEID=" + TM.Default.DeviceId + "&USERNAME=" + ViewModelLocator.UserStatic.Nickname + "&GROUP=" + GroupId), this, true, AppResources.Leaving);
+                                    TM.Default.BeginWebRequest(new Uri(TM.Default.RemoteServices["leave_group"].Value + "?DEVICEID=" + TM.Default.DeviceId + "&USERNAME=" + Uri.EscapeDataString(ViewModelLocator.UserStatic.Nickname) + "&GROUP=" + GroupId), this, true, AppResources.Leaving);
                                 }
                             }, null);
                     }
@@ -820,7 +820,7 @@ namespace ObdaVia.ViewModel
             if (messagesLoaded)
             {
                 MessageViewModel messageViewModel = null;
-                foreach (object viewModel in MessagesViewModel.Where(element => element is MessageViewModel && ((MessageViewModel)element).LocalId == localId))
+                foreach (object viewModel in allMessagesViewModel.Where(element => element is MessageViewModel && ((MessageViewModel)element).LocalId == localId))
                 {
                     messageViewModel = (MessageViewModel)viewModel;
                     if (messageViewModel != null)
@@ -934,7 +934,7 @@ namespace ObdaVia.ViewModel
             if (messagesLoaded)
             {
                 MessageViewModel messageViewModel = null;
-                foreach (object viewModel in MessagesViewModel.Where(element => element is MessageViewModel && ((MessageViewModel)element).Guid == guid))
+                foreach (object viewModel in allMessagesViewModel.Where(element => element is MessageViewModel && ((MessageViewModel)element).Guid == guid))
                 {
                     messageViewModel = (MessageViewModel)viewModel;
                     if (messageViewModel != null)
@@ -1048,9 +1048,17 @@ namespace ObdaVia.ViewModel
 
 
             JsonSerializer serializer = new JsonSerializer();
-            // A body that is not a JSON object gives null, and the flags are not reset in that
-            // case.
-            JObject joResponse = serializer.Deserialize(new JsonTextReader(new StringReader(stringContent))) as JObject;
+            JObject joResponse = null;
+            try
+            {
+                joResponse = serializer.Deserialize(new JsonTextReader(new StringReader(stringContent))) as JObject;
+            }
+            catch (JsonException ex)
+            { Log.Show(Logs.LOCAL_FAILURE, ex.Message); }
+            // A body that is not a JSON object, such as an error page, has no error code: the
+            // default case answers it as a server error, and the flags are reset.
+            if (joResponse == null)
+                joResponse = new JObject();
 
 
             if (joResponse != null)

@@ -75,7 +75,7 @@ namespace ObdaVia.ViewModel
 
                     // The last remote id keeps the server from resending messages already filed.
                     Uri uri = new Uri(service.Value + "?DEVICEID=" + TM.Default.DeviceId + "&USERNAME=" +
-                        ViewModelLocator.UserStatic.Nickname + "&LAST_MESSAGE_ID=" + lastRemoteId);
+                        Uri.EscapeDataString(ViewModelLocator.UserStatic.Nickname) + "&LAST_MESSAGE_ID=" + lastRemoteId);
                     TM.Default.ShowProgressIndicator(ProgressTypes.IndeterminateTop, AppResources.ProgressSearching);
                     TM.Default.BeginWebRequest(uri, this, false);
                 }
@@ -109,8 +109,16 @@ namespace ObdaVia.ViewModel
             }
 
             JsonSerializer serializer = new JsonSerializer();
-            // A response that is not a JSON object, such as an array, gives null and is ignored.
-            JObject o = serializer.Deserialize(new JsonTextReader(new StringReader(stringContent))) as JObject;
+            // A response that is not a JSON object, such as an array or an error page, is ignored.
+            JObject o = null;
+            try
+            {
+                o = serializer.Deserialize(new JsonTextReader(new StringReader(stringContent))) as JObject;
+            }
+            catch (JsonException exception)
+            {
+                Log.Show(Logs.Error, exception.Message);
+            }
 
             if (o != null)
             {

@@ -76,12 +76,11 @@ namespace ObdaVia.ViewModel {
             // UnparsedBody gives the raw text.
             get { return message.Body.ParsedForAttachments(); }
             // Attachments are rebuilt before the change is raised, so bindings see the new list.
-            // Because the collection is replaced rather than refilled, and Attachments raises no
-            // change of its own, a binding only picks up the new list when it re-reads the
-            // property.
+            // The collection is replaced rather than refilled, so its change is raised too.
             set {
                 message.Body = value;
                 UpdateAttachments();
+                RaisePropertyChanged("Attachments");
                 RaisePropertyChanged("Body");
                 RaisePropertyChanged("BodyVisibility");
             }

@@ -89,7 +89,7 @@ namespace ObdaVia.ViewModel
                 {
                     mftwIsEnable = value;
                     RaisePropertyChanged("MFTWIsEnable");
-                    TM.Default.BeginWebRequest(new Uri(TM.Default.RemoteServices["enable_webclient"].Value + "?DEVICEID=" + TM.Default.DeviceId + "&USERNAME=" + Nickname + "&ENABLED=" + (mftwIsEnable ? "1" : "0")), this);
+                    TM.Default.BeginWebRequest(new Uri(TM.Default.RemoteServices["enable_webclient"].Value + "?DEVICEID=" + TM.Default.DeviceId + "&USERNAME=" + Uri.EscapeDataString(Nickname) + "&ENABLED=" + (mftwIsEnable ? "1" : "0")), this);
                 }
             }
         }
@@ -205,7 +205,7 @@ namespace ObdaVia.ViewModel
                 string pin = TM.Default.Settings.Get("pin");
                 Uri u = new Uri(registerWithPhoneNum.Value +
                     "?DEVICEID=" + TM.Default.DeviceId +
-                    "&USERNAME=" + Nickname +
+                    "&USERNAME=" + Uri.EscapeDataString(Nickname) +
                     "&BUNDLEID=" + TM.Default.BundleId +
                     (pin != null && pin.Length > 0 ? "&PIN=" + pin : "") +
                     (PhoneNumber != null && PhoneNumber.Length > 0 ? "&PHONENUM=" + PhoneNumber.Replace("+", "%2B") : ""));
@@ -233,7 +233,9 @@ namespace ObdaVia.ViewModel
         {
             if (uri.OriginalString.StartsWith(TM.Default.RemoteServices["enable_webclient"].Value))
             {
-                TM.Default.Settings.Set("mftwisenable", MFTWIsEnable);
+                // Saved only once the server has answered.
+                if (stringContent != null)
+                    TM.Default.Settings.Set("mftwisenable", MFTWIsEnable);
             }
             else if (uri.OriginalString.StartsWith(TM.Default.RemoteServices["register_username"].Value))
             {
@@ -253,7 +255,19 @@ namespace ObdaVia.ViewModel
                 else
                 {
                     JsonSerializer serializer = new JsonSerializer();
-                    JObject o = serializer.Deserialize(new JsonTextReader(new StringReader(stringContent))) as JObject;
+                    JObject o = null;
+                    try
+                    {
+                        o = serializer.Deserialize(new JsonTextReader(new StringReader(stringContent))) as JObject;
+                    }
+                    catch (JsonException e)
+                    {
+                        Log.Show(Logs.Error, e.Message);
+                    }
+                    // A body that is not a JSON object, such as an error page, has no error code:
+                    // the default case answers it as a server error.
+                    if (o == null)
+                        o = new JObject();
                     if (o != null)
                     {
                         try
