@@ -6,9 +6,7 @@ using System.Windows.Controls.Primitives;
 namespace TELSALIA.Controls
 {
     /// <summary>
-    /// A label and a progress bar shown in a popup over the page. The template shows Text and
-    /// holds the "ProgressBar" part; without a template the label and a bar of its own are the
-    /// control's content.
+    /// A label and a progress bar, the control's content, shown in a popup over the page.
     /// </summary>
     public class ProgressIndicator : ContentControl
     {
@@ -20,8 +18,6 @@ namespace TELSALIA.Controls
 
         public ProgressIndicator()
         {
-            DefaultStyleKey = typeof(ProgressIndicator);
-
             _label = new TextBlock();
             ProgressBar = new ProgressBar();
 
@@ -33,7 +29,7 @@ namespace TELSALIA.Controls
             ProgressType = ProgressTypes.IndeterminateTop;
         }
 
-        public ProgressBar ProgressBar { get; private set; }
+        public ProgressBar ProgressBar { get; }
 
         public Popup ChildWindowPopup { get; private set; }
 
@@ -85,21 +81,6 @@ namespace TELSALIA.Controls
                 VerticalAlignment = _progressType == ProgressTypes.IndeterminateTop || _progressType == ProgressTypes.DeterminateTop || _progressType == ProgressTypes.CustomTop
                     ? VerticalAlignment.Top
                     : VerticalAlignment.Center;
-            }
-        }
-
-        public override void OnApplyTemplate()
-        {
-            base.OnApplyTemplate();
-
-            // The template's bar takes over the state of the bar used until now.
-            var part = GetTemplateChild("ProgressBar") as ProgressBar;
-            if (part != null && part != ProgressBar)
-            {
-                part.IsIndeterminate = ProgressBar.IsIndeterminate;
-                part.Maximum = ProgressBar.Maximum;
-                part.Value = ProgressBar.Value;
-                ProgressBar = part;
             }
         }
 

@@ -23,15 +23,6 @@ namespace ObdaVia.Tests
             return bytes;
         }
 
-        /// <summary>What the phone showed after one action of a run.</summary>
-        static string After(string output, string action)
-        {
-            int at = output.IndexOf("> " + action + "\n", StringComparison.Ordinal);
-            Assert.True(at >= 0, action);
-            int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
-            return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
-        }
-
         [Fact]
         public void PictureSentFromComposeIsSavedUploadedAndOpenedByTheReceiver()
         {
@@ -42,9 +33,9 @@ namespace ObdaVia.Tests
 
             var sent = Phones.Run(server, alice, Register("alice8") + "tap new\ntap attach\ncancel\ntap attach\nphoto " + photo +
                 "\ntap 4\ntap attach\nphoto " + photo + "\ntype Recipients bob8\ntype PART_TextBlock look\ntap send\nexpect look\nwait 1");
-            Assert.DoesNotContain("item", After(sent, "cancel"));
-            Assert.Contains("[4] item:\n  (picture, 777 bytes)", After(sent, "photo " + photo));
-            Assert.DoesNotContain("item", After(sent, "tap 4"));
+            Assert.DoesNotContain("item", Phones.After(sent, "cancel"));
+            Assert.Contains("[4] item:\n  (picture, 777 bytes)", Phones.After(sent, "photo " + photo));
+            Assert.DoesNotContain("item", Phones.After(sent, "tap 4"));
             var saved = Directory.GetFiles(Path.Combine(alice, "MediaLibrary")).Single();
             var token = Path.GetFileName(saved);
             Assert.StartsWith("TM-", token);
@@ -52,9 +43,9 @@ namespace ObdaVia.Tests
             Assert.Contains("1/1 attachment(s)", server.Requests);
 
             var opened = Phones.Run(server, bob, "expect look\ntap 1\ntap 3\nexpect picture\nback\ntap 3\nexpect picture");
-            Assert.Contains("look\n  [[Image:" + token + "]]", After(opened, "expect look"));
-            Assert.Contains("=== ImagePage ===\n[[Image:" + token + "]]\n(picture, 777 bytes)", After(opened, "expect picture"));
-            Assert.Contains("=== DiscussionPage ===", After(opened, "back"));
+            Assert.Contains("look\n  [[Image:" + token + "]]", Phones.After(opened, "expect look"));
+            Assert.Contains("=== ImagePage ===\n[[Image:" + token + "]]\n(picture, 777 bytes)", Phones.After(opened, "expect picture"));
+            Assert.Contains("=== DiscussionPage ===", Phones.After(opened, "back"));
             Assert.Contains("=== ImagePage ===\n[[Image:" + token + "]]\n(picture, 777 bytes)", Phones.Last(opened));
             Assert.Single(server.Requests.Split('\n'), line => line.StartsWith("GET /attachments/" + token));
             Assert.Contains("&ATTACHMENT=" + token + " -> 200 SUCCESS", server.Requests);

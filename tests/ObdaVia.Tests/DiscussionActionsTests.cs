@@ -25,14 +25,6 @@ namespace ObdaVia.Tests
 
         static string Compose(string to, string text) { return "tap new\ntype Recipients " + to + "\ntype PART_TextBlock " + text + "\ntap send\n"; }
 
-        /// <summary>The screen shown right after the first time the action was played.</summary>
-        static string After(string output, string action)
-        {
-            int at = output.IndexOf("> " + action + "\n", StringComparison.Ordinal);
-            int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
-            return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
-        }
-
         static string Stored(string device)
         {
             return string.Concat(Directory.GetFiles(Path.Combine(device, "IsolatedStore")).Select(File.ReadAllText));
@@ -49,8 +41,8 @@ namespace ObdaVia.Tests
             Assert.Equal(2, Phones.Last(offline).Split("(red)").Length - 1);
 
             var output = Phones.Run(server, devices[0], "tap 1\ntap offline-two\nanswer 2\nanswer 1\ntap offline-one\nanswer 1\nwait 2");
-            Assert.Contains("[1] resend | [2] cancel", After(output, "tap offline-two"));
-            Assert.Contains("[1] delete | [2] cancel", After(output, "answer 2"));
+            Assert.Contains("[1] resend | [2] cancel", Phones.After(output, "tap offline-two"));
+            Assert.Contains("[1] delete | [2] cancel", Phones.After(output, "answer 2"));
             var last = Phones.Last(output);
             Assert.DoesNotContain("(red)", last);
             Assert.Contains("offline-one", last);
@@ -67,7 +59,7 @@ namespace ObdaVia.Tests
             string alice = Name("alice"), bob = Name("bob");
             var devices = Register(alice, bob);
             var output = Phones.Run(server, devices[0], Compose(bob, "older") + "expect === MainPage\ntap 1\ntype PART_TextBlock newer\ntap send\nwait 2\ntap newer\nanswer 1\nback");
-            Assert.Contains("[1] delete | [2] cancel", After(output, "tap newer"));
+            Assert.Contains("[1] delete | [2] cancel", Phones.After(output, "tap newer"));
             var list = Phones.Last(output);
             Assert.Contains(bob, list);
             Assert.Contains("older", list);
@@ -85,7 +77,7 @@ namespace ObdaVia.Tests
             string alice = Name("alice"), bob = Name("bob");
             var devices = Register(alice, bob);
             var output = Phones.Run(server, devices[0], Compose(bob, "hello") + "expect === MainPage\ntap 1\ntap delete discussion\nanswer 2\nshow\ntap delete discussion\nanswer 1");
-            Assert.Contains("=== DiscussionPage", After(output, "show"));
+            Assert.Contains("=== DiscussionPage", Phones.After(output, "show"));
             Assert.Contains("=== MainPage", Phones.Last(output));
             Assert.DoesNotContain(bob, Phones.Last(output));
 
@@ -103,12 +95,12 @@ namespace ObdaVia.Tests
             Phones.Run(server, devices[3], Compose(alice, "hi-from-dave") + "expect === MainPage");
             var output = Phones.Run(server, devices[0], "expect hi-from-dave\n" + Compose(bob + " " + carol, "hi-group") +
                 "answer 1\nexpect " + bob + ", " + carol + "\ntap 1\ntap add new member\ntap 1\nexpect Done\ntype PART_TextBlock after-add\ntap send\nwait 2");
-            var menu = After(output, "tap 1");
+            var menu = Phones.After(output, "tap 1");
             Assert.Contains("menu: add new member", menu);
             Assert.Contains("menu: leave this group", menu);
             Assert.DoesNotContain("delete discussion", menu);
             Assert.Contains("POST /add_to_group -> 200 SUCCESS", server.Requests);
-            Assert.Contains("Done", After(output, "expect Done"));
+            Assert.Contains("Done", Phones.After(output, "expect Done"));
 
             Assert.Contains("after-add", Phones.Last(Phones.Run(server, devices[3], "expect after-add")));
 
@@ -130,14 +122,14 @@ namespace ObdaVia.Tests
             using (var other = new Server())
             {
                 var output = Phones.Run(other, devices[0], "tap 1\ntap leave this group\nanswer 1\nexpect Server error\nback");
-                Assert.Contains("Server error, please try again later", After(output, "expect Server error"));
+                Assert.Contains("Server error, please try again later", Phones.After(output, "expect Server error"));
                 Assert.Contains(bob + ", " + carol, Phones.Last(output));
             }
             // An error page for an answer keeps it too.
             using (var answering = new Answering("<html><body>Internal error</body></html>"))
             {
                 var output = Phones.Run(server, devices[0], "tap 1\ntap leave this group\nanswer 1\nexpect Server error\nback", "--port " + answering.Port);
-                Assert.Contains("Server error, please try again later", After(output, "expect Server error"));
+                Assert.Contains("Server error, please try again later", Phones.After(output, "expect Server error"));
                 Assert.Contains(bob + ", " + carol, Phones.Last(output));
             }
             // No service at all: the group is left on the phone anyway.

@@ -54,6 +54,15 @@ namespace ObdaVia.Tests
             }
         }
 
+        /// <summary>What the phone showed after the first time the action was played.</summary>
+        public static string After(string output, string action)
+        {
+            int at = output.IndexOf("> " + action + "\n", StringComparison.Ordinal);
+            Assert.True(at >= 0, "no action " + action);
+            int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
+            return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
+        }
+
         /// <summary>The last screen a run showed.</summary>
         public static string Last(string output)
         {

@@ -26,14 +26,6 @@ namespace ObdaVia.Tests
             return Regex.Matches(server.Requests, Regex.Escape(what)).Count;
         }
 
-        /// <summary>The screen shown right after the action.</summary>
-        static string After(string output, string action)
-        {
-            int at = output.IndexOf("> " + action + "\n", StringComparison.Ordinal);
-            int end = output.IndexOf("\n> ", at + 1, StringComparison.Ordinal);
-            return output.Substring(at, (end < 0 ? output.Length : end) - at);
-        }
-
         [Fact]
         public void RegisterSavesNicknameAndGoesBackToTheList()
         {
@@ -98,8 +90,8 @@ namespace ObdaVia.Tests
             int before = Count("/register_username");
             var output = Phones.Run(server, Phones.NewDevice(),
                 "type Nickname taken\ntap done\nexpect already taken\ntype Nickname a b\ntap done\nexpect Invalid nickname format\ntype Nickname\ntap done");
-            Assert.Contains("[1] text box Nickname: \n", After(output, "expect already taken"));
-            Assert.Contains("[1] text box Nickname: \n", After(output, "expect Invalid nickname format"));
+            Assert.Contains("[1] text box Nickname: \n", Phones.After(output, "expect already taken"));
+            Assert.Contains("[1] text box Nickname: \n", Phones.After(output, "expect Invalid nickname format"));
             Assert.DoesNotContain("! not shown", output);
             Assert.Contains("=== RegisterPage ===", Phones.Last(output));
             Assert.Equal(before + 2, Count("/register_username"));
@@ -130,7 +122,7 @@ namespace ObdaVia.Tests
             string output;
             try { output = Phones.Run(dead, Phones.NewDevice(), "type Nickname nora\ntap done\nexpect Server error"); }
             finally { listener.Stop(); }
-            Assert.Contains("registering...", After(output, "tap done"));
+            Assert.Contains("registering...", Phones.After(output, "tap done"));
             Assert.Contains("Server error, please try again later", Phones.Last(output));
             Assert.Contains("=== RegisterPage ===", Phones.Last(output));
             Assert.Contains("text box Nickname: \n", Phones.Last(output));

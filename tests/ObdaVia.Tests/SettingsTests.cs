@@ -19,15 +19,6 @@ namespace ObdaVia.Tests
 
         const string Send = "tap new\ntype Recipients {0}\ntype PART_TextBlock {1}\ntap send\nwait 1\n";
 
-        /// <summary>The screen shown after the action.</summary>
-        static string After(string output, string action)
-        {
-            int at = output.IndexOf("> " + action + "\n", StringComparison.Ordinal);
-            Assert.True(at >= 0, "no action " + action);
-            int end = output.IndexOf("\n> ", at + 2, StringComparison.Ordinal);
-            return end < 0 ? output.Substring(at) : output.Substring(at, end - at);
-        }
-
         [Fact]
         public void SettingsShowsItsSectionsAndKeepsWhatTheUserSets()
         {
@@ -37,7 +28,7 @@ namespace ObdaVia.Tests
 
             var output = Phones.Run(server, device, Register("vera") + "tap settings\nwait 1\ntap vibration\ntap toast notifications\n" +
                 "tap enable messages from the web\nwait 1\ntap send us feedback\ntap clear logs\n");
-            var settings = After(output, "tap settings");
+            var settings = Phones.After(output, "tap settings");
             foreach (var section in new[] { "## account", "## settings", "## faq", "## about", "## logs" })
                 Assert.Contains(section, settings);
             Assert.Contains("webchat/vera", settings);
@@ -47,22 +38,22 @@ namespace ObdaVia.Tests
             Assert.Contains("-- Your account --", settings);
             Assert.Contains("Open Settings and tap your nickname. A nickname has 3 to 20", settings);
             Assert.DoesNotContain("How many messages can I send for free?", settings);
-            Assert.Contains("toast unbound", After(output, "tap toast notifications"));
-            var mail = After(output, "tap send us feedback");
+            Assert.Contains("toast unbound", Phones.After(output, "tap toast notifications"));
+            var mail = Phones.After(output, "tap send us feedback");
             Assert.Contains("mail to: feedback@vendor.example", mail);
             Assert.Contains("ObdaVia version: 1.0", mail);
             Assert.Contains("Nickname: vera", mail);
-            Assert.DoesNotContain("Debug:", After(output, "tap clear logs"));
+            Assert.DoesNotContain("Debug:", Phones.After(output, "tap clear logs"));
             Assert.Contains("USERNAME=vera&ENABLED=0 -> 200", server.Requests);
 
             Phones.Run(server, sender, string.Format(Send, "vera", "buzz"));
             var restarted = Phones.Run(server, device, "wait 1\ntap settings\ntap toast notifications\n");
             Assert.Contains("buzz", restarted);
             Assert.DoesNotContain("vibration 500 ms", restarted);
-            settings = After(restarted, "tap settings");
+            settings = Phones.After(restarted, "tap settings");
             Assert.Contains("[ ] vibration", settings);
             Assert.Contains("[ ] enable messages from the web", settings);
-            Assert.Contains("toast bound", After(restarted, "tap toast notifications"));
+            Assert.Contains("toast bound", Phones.After(restarted, "tap toast notifications"));
         }
 
         [Fact]
@@ -77,12 +68,12 @@ namespace ObdaVia.Tests
                 "tap change phone number\ntype PhoneNumber +3312345\ntap save\nwait 3\n" +
                 "tap settings\nwait 1\ntap change nickname\ntype Nickname nina2\ntap save\nwait 3\n");
 
-            var back = After(output, "back");
+            var back = Phones.After(output, "back");
             Assert.Contains("=== SettingsPage", back);
             Assert.DoesNotContain("Enter the nickname", back);
             Assert.DoesNotContain("USERNAME=zed", server.Requests);
-            Assert.Contains("This nickname is already taken", After(output, "tap save"));
-            Assert.Contains("\nnina\n", After(output, "wait 2.5"));
+            Assert.Contains("This nickname is already taken", Phones.After(output, "tap save"));
+            Assert.Contains("\nnina\n", Phones.After(output, "wait 2.5"));
             Assert.Matches("USERNAME=nina&BUNDLEID=[^&]+&PIN=\\d+&PHONENUM=%2B3312345 -> 200 SUCCESS", server.Requests);
             Assert.Matches("USERNAME=nina2&BUNDLEID=[^&]+&PIN=\\d+&PHONENUM=%2B3312345 -> 200 SUCCESS", server.Requests);
             Assert.Contains("Done", output.Substring(output.LastIndexOf("> tap save", StringComparison.Ordinal)));

@@ -1061,68 +1061,65 @@ namespace ObdaVia.ViewModel
                 joResponse = new JObject();
 
 
-            if (joResponse != null)
+            try
             {
-                try
+                string errorCode = (string)joResponse.SelectToken("error_code");
+                switch (errorCode)
                 {
-                    string errorCode = (string)joResponse.SelectToken("error_code");
-                    switch (errorCode)
-                    {
-                        case "SUCCESS":
-                            if (_leaving)
-                                Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
-                                {
-                                    Messenger.Default.Send<Uri>(null, "NavigationRequest");
-                                    ViewModelLocator.MainStatic.DeleteDiscussion(this);
-                                });
-
-                            if (_adding)
-                                Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
-                                {
-                                    HUD.Default.Text = AppResources.HudDone;
-                                    HUD.Default.Type = HUDTypes.Check;
-                                    HUD.Default.Show();
-                                });
-
-                            break;
-
-                        case "USERNAME_ALREADY_TAKEN":
+                    case "SUCCESS":
+                        if (_leaving)
                             Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
                             {
-                                HUD.Default.Text = AppResources.ErrorUsernameAlreadyTaken;
-                                HUD.Default.Type = HUDTypes.Error;
+                                Messenger.Default.Send<Uri>(null, "NavigationRequest");
+                                ViewModelLocator.MainStatic.DeleteDiscussion(this);
+                            });
+
+                        if (_adding)
+                            Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                            {
+                                HUD.Default.Text = AppResources.HudDone;
+                                HUD.Default.Type = HUDTypes.Check;
                                 HUD.Default.Show();
                             });
 
-                            break;
+                        break;
 
-                        case "USERNAME_INVALID_FORMAT":
-                            Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
-                            {
-                                HUD.Default.Text = AppResources.ErrorUsernameInvalidFormat;
-                                HUD.Default.Type = HUDTypes.Error;
-                                HUD.Default.Show();
-                            });
+                    case "USERNAME_ALREADY_TAKEN":
+                        Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                        {
+                            HUD.Default.Text = AppResources.ErrorUsernameAlreadyTaken;
+                            HUD.Default.Type = HUDTypes.Error;
+                            HUD.Default.Show();
+                        });
 
-                            break;
+                        break;
 
-                        default:
-                            Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
-                            {
-                                HUD.Default.Text = AppResources.ErrorServerError;
-                                HUD.Default.Type = HUDTypes.Error;
-                                HUD.Default.Show();
-                            });
-                            break;
-                    }
+                    case "USERNAME_INVALID_FORMAT":
+                        Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                        {
+                            HUD.Default.Text = AppResources.ErrorUsernameInvalidFormat;
+                            HUD.Default.Type = HUDTypes.Error;
+                            HUD.Default.Show();
+                        });
+
+                        break;
+
+                    default:
+                        Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                        {
+                            HUD.Default.Text = AppResources.ErrorServerError;
+                            HUD.Default.Type = HUDTypes.Error;
+                            HUD.Default.Show();
+                        });
+                        break;
                 }
-                catch (Exception ex)
-                { Log.Show(Logs.LOCAL_FAILURE, ex.Message); }
-                finally
-                {
-                    _leaving = false;
-                    _adding = false;
-                }
+            }
+            catch (Exception ex)
+            { Log.Show(Logs.LOCAL_FAILURE, ex.Message); }
+            finally
+            {
+                _leaving = false;
+                _adding = false;
             }
         }
     }

@@ -268,81 +268,78 @@ namespace ObdaVia.ViewModel
                     // the default case answers it as a server error.
                     if (o == null)
                         o = new JObject();
-                    if (o != null)
+                    try
                     {
-                        try
+                        string s = (string)o.SelectToken("error_code");
+                        switch (s)
                         {
-                            string s = (string)o.SelectToken("error_code");
-                            switch (s)
-                            {
-                                case "SUCCESS":
-                                    // Nickname, phone number and any PIN from the server are saved
-                                    // only on SUCCESS; later requests send that PIN.
-                                    TM.Default.Settings.Set("nickname", Nickname);
-                                    TM.Default.Settings.Set("phonenumber", PhoneNumber);
-                                    s = (string)o.SelectToken("pin");
-                                    if (s != null && s.Length > 0)
-                                        TM.Default.Settings.Set("pin", s);
-                                    // Only a nickname change from the profile page has an old
-                                    // name, so conversations are renamed only then.
-                                    if (_oldNickname != null)
-                                        ViewModelLocator.MainStatic.Discussions.NicknameChanged(_oldNickname, Nickname);
-                                    Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                            case "SUCCESS":
+                                // Nickname, phone number and any PIN from the server are saved
+                                // only on SUCCESS; later requests send that PIN.
+                                TM.Default.Settings.Set("nickname", Nickname);
+                                TM.Default.Settings.Set("phonenumber", PhoneNumber);
+                                s = (string)o.SelectToken("pin");
+                                if (s != null && s.Length > 0)
+                                    TM.Default.Settings.Set("pin", s);
+                                // Only a nickname change from the profile page has an old
+                                // name, so conversations are renamed only then.
+                                if (_oldNickname != null)
+                                    ViewModelLocator.MainStatic.Discussions.NicknameChanged(_oldNickname, Nickname);
+                                Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                                {
+                                    if (_userImage != null)
                                     {
-                                        if (_userImage != null)
-                                        {
-                                            TM.Default.SendUserImage(_userImage);
-                                            _userImage = null;
-                                        }
-                                        else
-                                            TM.Default.RemoveUserImage();
-                                        HUD.Default.Text = AppResources.HudDone;
-                                        HUD.Default.Type = HUDTypes.Check;
-                                        HUD.Default.Show(HUDDoneCallback);
-                                }
-                                    );
-                                    break;
-                                case "USERNAME_ALREADY_TAKEN":
-                                    Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
-                                    {
-                                        HUD.Default.Text = AppResources.ErrorUsernameAlreadyTaken;
-                                        HUD.Default.Type = HUDTypes.Error;
-                                        HUD.Default.Show();
-                                    });
-                                    // On rejection the nickname goes back to the one before
-                                    // editing; on first sign-up that value is null.
-                                    Nickname = _oldNickname;
-                                    break;
-                                case "USERNAME_INVALID_FORMAT":
-                                    Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
-                                    {
-                                        HUD.Default.Text = AppResources.ErrorUsernameInvalidFormat;
-                                        HUD.Default.Type = HUDTypes.Error;
-                                        HUD.Default.Show();
-                                    });
-                                    Nickname = _oldNickname;
-                                    break;
-                                default:
-                                    Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
-                                    {
-                                        HUD.Default.Text = AppResources.ErrorServerError;
-                                        HUD.Default.Type = HUDTypes.Error;
-                                        HUD.Default.Show();
-                                    });
-                                    Nickname = _oldNickname;
-                                    break;
+                                        TM.Default.SendUserImage(_userImage);
+                                        _userImage = null;
+                                    }
+                                    else
+                                        TM.Default.RemoveUserImage();
+                                    HUD.Default.Text = AppResources.HudDone;
+                                    HUD.Default.Type = HUDTypes.Check;
+                                    HUD.Default.Show(HUDDoneCallback);
                             }
+                                );
+                                break;
+                            case "USERNAME_ALREADY_TAKEN":
+                                Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                                {
+                                    HUD.Default.Text = AppResources.ErrorUsernameAlreadyTaken;
+                                    HUD.Default.Type = HUDTypes.Error;
+                                    HUD.Default.Show();
+                                });
+                                // On rejection the nickname goes back to the one before
+                                // editing; on first sign-up that value is null.
+                                Nickname = _oldNickname;
+                                break;
+                            case "USERNAME_INVALID_FORMAT":
+                                Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                                {
+                                    HUD.Default.Text = AppResources.ErrorUsernameInvalidFormat;
+                                    HUD.Default.Type = HUDTypes.Error;
+                                    HUD.Default.Show();
+                                });
+                                Nickname = _oldNickname;
+                                break;
+                            default:
+                                Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
+                                {
+                                    HUD.Default.Text = AppResources.ErrorServerError;
+                                    HUD.Default.Type = HUDTypes.Error;
+                                    HUD.Default.Show();
+                                });
+                                Nickname = _oldNickname;
+                                break;
                         }
-                        catch (Exception e)
-                        {
-                            Log.Show(Logs.Error, e.Message);
-                        }
-                        finally
-                        {
-                            // Cleared whatever the result, so a later registration is not treated
-                            // as a rename.
-                            _oldNickname = null;
-                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Show(Logs.Error, e.Message);
+                    }
+                    finally
+                    {
+                        // Cleared whatever the result, so a later registration is not treated
+                        // as a rename.
+                        _oldNickname = null;
                     }
                 }
             }
