@@ -34,7 +34,7 @@ static class Program
     /// current and the program's folders; 8095 when not found.</summary>
     static int DefaultPort()
     {
-        const string rel = "002_ObdaVia/src/Assets/Data/ObdaVia.xml";
+        const string rel = "ObdaVia/src/Assets/Data/ObdaVia.xml";
         foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
         {
             for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
