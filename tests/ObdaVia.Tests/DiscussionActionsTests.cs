@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ObdaVia.Tests
 {
-    /// <summary>Jobs 7, 8 and 9: resend or delete a message, delete a discussion, add a group member, leave a group.</summary>
+    /// <summary>Resend or delete a message, delete a discussion, add a group member, leave a group.</summary>
     public class DiscussionActionsTests : IClassFixture<Server>
     {
         readonly Server server;

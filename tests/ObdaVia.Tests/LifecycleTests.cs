@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ObdaVia.Tests
 {
-    /// <summary>Jobs 14 and 15: the trial limit; suspend, resume and close.</summary>
+    /// <summary>The trial limit; suspend, resume and close.</summary>
     public class LifecycleTests : IClassFixture<Server>
     {
         readonly Server server;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObdaVia.Tests
 {
-    /// <summary>Jobs 4, 5 and 6: fetch, compose and send, open a discussion and reply.</summary>
+    /// <summary>Fetch, compose and send, open a discussion and reply.</summary>
     public class MessagingTests : IClassFixture<Server>
     {
         readonly Server server;

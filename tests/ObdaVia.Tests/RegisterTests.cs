@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ObdaVia.Tests
 {
-    /// <summary>Jobs 2 and 3: register a nickname; the notifications channel and its opt-in.</summary>
+    /// <summary>Register a nickname; the notifications channel and its opt-in.</summary>
     public class RegisterTests : IClassFixture<Server>
     {
         readonly Server server;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObdaVia.Tests
 {
-    /// <summary>Rules the jobs rest on, run in this process through the app's own code.</summary>
+    /// <summary>Rules the features rest on, run in this process through the app's own code.</summary>
     [Collection("in process")]
     public class RulesTests
     {

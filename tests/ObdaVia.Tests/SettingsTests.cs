@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ObdaVia.Tests
 {
-    /// <summary>Jobs 11, 12 and 13: settings, profile, invite.</summary>
+    /// <summary>Settings, profile, invite.</summary>
     public class SettingsTests : IClassFixture<Server>
     {
         readonly Server server;
