@@ -113,12 +113,12 @@ namespace ObdaVia
 				public string DeviceId {
 						get {
 								if (_deviceId.Length == 0) {
-										object fkey;
+										object uniqueId;
 										if (_deviceId.Length == 0) {
-												if (DeviceExtendedProperties.TryGetValue ("DeviceUniqueId", out fkey)) {
-														if (null != fkey) {
+												if (DeviceExtendedProperties.TryGetValue ("DeviceUniqueId", out uniqueId)) {
+														if (null != uniqueId) {
 
-																foreach (byte b in (byte[])fkey) {
+																foreach (byte b in (byte[])uniqueId) {
 																		_deviceId += b.ToString ("X2");
 																}
 														}
@@ -720,10 +720,10 @@ namespace ObdaVia
 										// Attachments are numbered from 1, so two attachments
 										// become attachment1 and attachment2, with ATTACHMENTS set
 										// to 2.
-										List<string> attachemnts = message.GetAttachments ();				
-										parameters ["ATTACHMENTS"] = attachemnts.Count;
+										List<string> attachments = message.GetAttachments ();				
+										parameters ["ATTACHMENTS"] = attachments.Count;
 										int index = 1;
-										foreach (string attachment in attachemnts) {
+										foreach (string attachment in attachments) {
 												parameters ["attachment" + index++] = "media://" + AttachmentViewModel.GetToken (attachment);
 										}
 

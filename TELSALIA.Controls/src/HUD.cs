@@ -99,12 +99,12 @@ namespace TELSALIA.Controls
             // Applies the stored type now that the image part exists.
             Type = _type;
 
-            var LayoutRoot = GetTemplateChild("LayoutRoot") as FrameworkElement;
+            var layoutRoot = GetTemplateChild("LayoutRoot") as FrameworkElement;
 
-            if (LayoutRoot != null)
+            if (layoutRoot != null)
             {
-                showStoryboard = LayoutRoot.Resources["Show"] as Storyboard;
-                hideStoryboard = LayoutRoot.Resources["Hide"] as Storyboard;
+                showStoryboard = layoutRoot.Resources["Show"] as Storyboard;
+                hideStoryboard = layoutRoot.Resources["Hide"] as Storyboard;
 
                 if (hideStoryboard != null)
                 {

@@ -122,15 +122,15 @@ namespace ObdaVia.View
                     // page turns back in; going to one turns it out with the forward-out turnstile.
                     if (animationType == AnimationType.NavigateBackwardIn)
                     {
-                        TurnstileBackwardInAnimator back = new TurnstileBackwardInAnimator();
-                        back.RootElement = this.LayoutRoot;
-                        return back;
+                        TurnstileBackwardInAnimator animator = new TurnstileBackwardInAnimator();
+                        animator.RootElement = this.LayoutRoot;
+                        return animator;
                     }
                     else
                     {
-                        TurnstileForwardOutAnimator back = new TurnstileForwardOutAnimator();
-                        back.RootElement = this.LayoutRoot;
-                        return back;
+                        TurnstileForwardOutAnimator animator = new TurnstileForwardOutAnimator();
+                        animator.RootElement = this.LayoutRoot;
+                        return animator;
                     }
                 }
                 else

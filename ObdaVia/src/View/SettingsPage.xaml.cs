@@ -30,7 +30,7 @@ namespace ObdaVia.View
         {
             // While the overlay grid is visible, Back plays the Hide storyboard instead of leaving
             // the page.
-            if (grid1.Visibility == System.Windows.Visibility.Visible)
+            if (MessageBoxOverlay.Visibility == System.Windows.Visibility.Visible)
             {
                 // Cancelling stops the navigation, so the page stays put until the overlay is
                 // gone.
@@ -103,7 +103,7 @@ namespace ObdaVia.View
         /// Pushes the phone number and nickname text into their bound properties now, since a
         /// TextBox binding normally updates only when focus is lost.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void Save_Click(object sender, RoutedEventArgs e)
         {
             BindingExpression be = null;
             // Throws if the field has no Text binding, because be would be null.

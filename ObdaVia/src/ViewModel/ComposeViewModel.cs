@@ -11,7 +11,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Media;
 using ObdaVia.Assets.AppResources;
 using ObdaVia.Interface;
-using TM = ObdaVia.TM;
 
 namespace ObdaVia.ViewModel
 {
@@ -43,12 +42,12 @@ namespace ObdaVia.ViewModel
                 {
                     Guide.BeginShowMessageBox(AppResources.GroupTitle, AppResources.AppBarSendAsGroup, new List<string> { AppResources.Yes, AppResources.No }, 0, MessageBoxIcon.None, (asyncResult) =>
                     {
-                        var r = Guide.EndShowMessageBox(asyncResult);
+                        var returnValue = Guide.EndShowMessageBox(asyncResult);
                         // Button 0 means Yes and sends as group "1". No sends individually. A null
                         // result, when the dialog is dismissed, sends nothing.
-                        if (r != null)
+                        if (returnValue != null)
                         {
-                            if (r == 0)
+                            if (returnValue == 0)
                             {
                                 SendMessage(ProgressTypes.DeterminateMiddle, "1", this);
                             }

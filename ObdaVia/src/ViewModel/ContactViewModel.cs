@@ -95,11 +95,10 @@ namespace ObdaVia.ViewModel
                                     Log.Show(Logs.Error, e.Message);
                                 }
                             }
-                            string s = TM.Default.Urls["contacts"] + Nickname + ".jpg";
                             // The completion event is static and shared by every BitmapImage, so
                             // the handler checks the sender and unsubscribes itself.
-                            BitmapImageExtensions.LoadAsynCompleted += new EventHandler<RoutedPropertyChangedEventArgs<Uri>>(BitmapImageExtensions_LoadAsynCompleted);
-                            ((BitmapImage)_image).LoadAsync(new Uri(s));
+                            BitmapImageExtensions.LoadAsyncCompleted += new EventHandler<RoutedPropertyChangedEventArgs<Uri>>(BitmapImageExtensions_LoadAsyncCompleted);
+                            ((BitmapImage)_image).LoadAsync(new Uri(TM.Default.Urls["contacts"] + Nickname + ".jpg"));
                         }
                     }
                 }
@@ -113,7 +112,7 @@ namespace ObdaVia.ViewModel
             }
         }
 
-        private void BitmapImageExtensions_LoadAsynCompleted(object sender, RoutedPropertyChangedEventArgs<Uri> e)
+        private void BitmapImageExtensions_LoadAsyncCompleted(object sender, RoutedPropertyChangedEventArgs<Uri> e)
         {
             // Ignores completions for other contacts' images.
             if (_image == sender)
@@ -122,7 +121,7 @@ namespace ObdaVia.ViewModel
                 // finished loading first, and listens until that picture has come.
                 if (e != null && e.NewValue != null && e.NewValue.OriginalString == TM.Default.Urls["contacts"] + Nickname + ".jpg")
                 {
-                    BitmapImageExtensions.LoadAsynCompleted -= BitmapImageExtensions_LoadAsynCompleted;
+                    BitmapImageExtensions.LoadAsyncCompleted -= BitmapImageExtensions_LoadAsyncCompleted;
                     IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication();
                     WriteableBitmap wbmp = new WriteableBitmap((BitmapSource)_image);
                     if (!userStore.DirectoryExists(Path.GetDirectoryName(ImagePath)))

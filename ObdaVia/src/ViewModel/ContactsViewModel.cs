@@ -85,7 +85,7 @@ namespace ObdaVia.ViewModel
             get
             {
                 // The order is built again on every read, so it reflects the current Contacts.
-                return from ContactViewModel contact 
+                return from contact 
                            in Contacts
                        orderby contact.Nickname
                        select contact;

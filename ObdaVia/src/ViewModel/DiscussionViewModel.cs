@@ -820,9 +820,9 @@ namespace ObdaVia.ViewModel
             if (messagesLoaded)
             {
                 MessageViewModel messageViewModel = null;
-                foreach (object viewModel in allMessagesViewModel.Where(element => element is MessageViewModel && ((MessageViewModel)element).LocalId == localId))
+                foreach (MessageViewModel viewModel in allMessagesViewModel.Where(element => element.LocalId == localId))
                 {
-                    messageViewModel = (MessageViewModel)viewModel;
+                    messageViewModel = viewModel;
                     if (messageViewModel != null)
                         break;
                 }
@@ -934,9 +934,9 @@ namespace ObdaVia.ViewModel
             if (messagesLoaded)
             {
                 MessageViewModel messageViewModel = null;
-                foreach (object viewModel in allMessagesViewModel.Where(element => element is MessageViewModel && ((MessageViewModel)element).Guid == guid))
+                foreach (MessageViewModel viewModel in allMessagesViewModel.Where(element => element.Guid == guid))
                 {
-                    messageViewModel = (MessageViewModel)viewModel;
+                    messageViewModel = viewModel;
                     if (messageViewModel != null)
                     {
                         messageViewModel.AckFileTime = fileTime;

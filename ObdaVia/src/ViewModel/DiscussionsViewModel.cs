@@ -485,7 +485,7 @@ namespace ObdaVia.ViewModel
                             // Discussions are sorted oldest first by filetime. Each one is
                             // inserted at index 0, so the newest ends on top. A missing or bad
                             // filetime throws and is caught below.
-                            foreach (var element in from XElement element 
+                            foreach (var element in from element 
                                                         in document.Descendants("discussion") 
                                                     orderby long.Parse(element.Attribute("filetime").Value) 
                                                     select element)

@@ -14,8 +14,6 @@ using Microsoft.Xna.Framework.Media;
 using ObdaVia.Assets.AppResources;
 using System.Threading;
 
-using TM = ObdaVia.TM;
-
 namespace ObdaVia.ViewModel
 {
     /// <summary>
@@ -95,7 +93,7 @@ namespace ObdaVia.ViewModel
         {
             TM.Default.ShowProgressIndicator(progressType, AppResources.ProgressSending);
 
-            var w = new System.ComponentModel.BackgroundWorker();
+            var worker = new System.ComponentModel.BackgroundWorker();
 
             // The values are copied before the worker starts, so later edits in the UI do not
             // change what is sent.
@@ -103,7 +101,7 @@ namespace ObdaVia.ViewModel
             var message = Message;
             var recipients = Recipients;
 
-            w.DoWork += (se, ev) =>
+            worker.DoWork += (se, ev) =>
             {
                 Thread.Sleep(100);
 
@@ -118,16 +116,16 @@ namespace ObdaVia.ViewModel
                         // to the media library under the attachment's token.
                         Deployment.Current.Dispatcher.SmartBeginInvoke(() =>
                             {
-                                var a = new WriteableBitmap(image);
+                                var bitmap = new WriteableBitmap(image);
                                 using (var ms = new MemoryStream())
                                 {
                                     try
                                     {
-                                        a.SaveJpeg(ms, a.PixelWidth, a.PixelHeight, 0, 100);
+                                        bitmap.SaveJpeg(ms, bitmap.PixelWidth, bitmap.PixelHeight, 0, 100);
                                         ms.Flush();
                                         ms.Seek(0, SeekOrigin.Begin);
-                                        var m = new MediaLibrary();
-                                        m.SavePicture(AttachmentViewModel.GetToken(attachmentString), ms);
+                                        var library = new MediaLibrary();
+                                        library.SavePicture(AttachmentViewModel.GetToken(attachmentString), ms);
                                     }
                                     catch (Exception ee)
                                     {
@@ -158,7 +156,7 @@ namespace ObdaVia.ViewModel
                 });
             };
 
-            w.RunWorkerAsync();
+            worker.RunWorkerAsync();
         }
 
         public void SendMessage(ProgressTypes progressType, Interface.ISendCallback sender)

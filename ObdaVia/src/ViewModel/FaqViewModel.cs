@@ -52,8 +52,8 @@ namespace ObdaVia.ViewModel {
                 IsLoading = false;
             if (stringContent != null) {
                 try {
-                    var _jsonSerializer = new JsonSerializer();
-                    var o = _jsonSerializer.Deserialize(new JsonTextReader(new StringReader(stringContent))) as JObject;
+                    var serializer = new JsonSerializer();
+                    var o = serializer.Deserialize(new JsonTextReader(new StringReader(stringContent))) as JObject;
                     if (o != null) {
                        
                         List<ObjectInGroup<Faq>> entries = new List<ObjectInGroup<Faq>>();

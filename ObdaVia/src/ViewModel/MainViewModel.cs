@@ -7,7 +7,6 @@ using TELSALIA.Collections.ObjectModel;
 using TELSALIA.Utilities;
 using Microsoft.Phone.Tasks;
 using ObdaVia.Assets.AppResources;
-using TM = ObdaVia.TM;
 using System.Reflection;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Xna.Framework.Media;
@@ -123,12 +122,12 @@ namespace ObdaVia.ViewModel
                 // FullName has the form "Name, Version=a.b.c.d, ...", so the second
                 // comma-separated part holds the version.
                 var assemblyStringVersion = currentAssembly.FullName.Split(',')[1];
-                var assemblyStringVersionLength = assemblyStringVersion.Split('=')[1];
-                var assemblyStringVersionMajor = assemblyStringVersionLength.Split('.')[0];
+                var assemblyVersion = assemblyStringVersion.Split('=')[1];
+                var assemblyStringVersionMajor = assemblyVersion.Split('.')[0];
                 
-                assemblyStringVersionLength = assemblyStringVersionMajor + "." + assemblyStringVersionLength.Split('.')[1];
+                assemblyVersion = assemblyStringVersionMajor + "." + assemblyVersion.Split('.')[1];
 
-                return String.Format(AppResources.ObdaViaVersion, assemblyStringVersionLength);
+                return String.Format(AppResources.ObdaViaVersion, assemblyVersion);
             }
         }
 
@@ -339,16 +338,16 @@ namespace ObdaVia.ViewModel
             {
                 var currentAssembly = Assembly.GetExecutingAssembly();
                 var assemblyStringVersion = currentAssembly.FullName.Split(',')[1];
-                var assemblyStringVersionLength = assemblyStringVersion.Split('=')[1];
-                var assemblyStringVersionMajor = assemblyStringVersionLength.Split('.')[0];
+                var assemblyVersion = assemblyStringVersion.Split('=')[1];
+                var assemblyStringVersionMajor = assemblyVersion.Split('.')[0];
 
-                assemblyStringVersionLength = assemblyStringVersionMajor + "." + assemblyStringVersionLength.Split('.')[1];
+                assemblyVersion = assemblyStringVersionMajor + "." + assemblyVersion.Split('.')[1];
 
                 new EmailComposeTask
                     {
                         To = "feedback@vendor.example",
                         Subject = AppResources.FeedbackEmailSubject,
-                        Body = string.Format(AppResources.FeedbackEmailBody, assemblyStringVersionLength, ViewModelLocator.UserStatic.Nickname)
+                        Body = string.Format(AppResources.FeedbackEmailBody, assemblyVersion, ViewModelLocator.UserStatic.Nickname)
                     }.Show();
             });
         }
@@ -423,8 +422,7 @@ namespace ObdaVia.ViewModel
                     return;
                 }
                 var message = Discussion.allMessagesViewModel
-                                                .Where(m => m is MessageViewModel && ((MessageViewModel)m).LocalId == messageLocalId)
-                                                .Select(m => m as MessageViewModel)
+                                                .Where(m => m.LocalId == messageLocalId)
                                                 .Single();
                 if (message == null)
                 {

@@ -177,8 +177,7 @@ namespace ObdaVia.ViewModel {
         public string Time {
             get {
                 if (IsInDesignMode) {
-                    DateTime t = DateTime.Now;
-                    return t.ToShortDateString();
+                    return DateTime.Now.ToShortDateString();
                 }
                 // FileTime is stored as a UTC file time and converted to local time only for
                 // display.
@@ -268,7 +267,7 @@ namespace ObdaVia.ViewModel {
                 System.Collections.Generic.List<string> buttons = new System.Collections.Generic.List<string>();
                 buttons.Add(ObdaVia.Assets.AppResources.AppResources.Resend);
                 buttons.Add(ObdaVia.Assets.AppResources.AppResources.Cancel);
-                int? focus = 0;
+                int focus = 0;
                 MessageBoxIcon icon = MessageBoxIcon.None;
                 // This runs on a background thread once the system message box closes. ret is null
                 // when the box is dismissed without a button. Button 0 means resend and button 1
@@ -294,7 +293,7 @@ namespace ObdaVia.ViewModel {
                         }
                     }
                 };
-                Guide.BeginShowMessageBox(title, message, buttons, focus.Value, icon, onCallBack, null);
+                Guide.BeginShowMessageBox(title, message, buttons, focus, icon, onCallBack, null);
             } catch (Exception) {
             } 
         }
@@ -306,7 +305,7 @@ namespace ObdaVia.ViewModel {
                 System.Collections.Generic.List<string> buttons = new System.Collections.Generic.List<string>();
                 buttons.Add(ObdaVia.Assets.AppResources.AppResources.Delete);
                 buttons.Add(ObdaVia.Assets.AppResources.AppResources.Cancel);
-                int? focus = 0;
+                int focus = 0;
                 MessageBoxIcon icon = MessageBoxIcon.None;
                 AsyncCallback onCallBack = (asyncResult) => {
                     int? ret = Guide.EndShowMessageBox(asyncResult);
@@ -318,7 +317,7 @@ namespace ObdaVia.ViewModel {
                         }
                     }
                 };
-                Guide.BeginShowMessageBox(title, message, buttons, focus.Value, icon, onCallBack, null);
+                Guide.BeginShowMessageBox(title, message, buttons, focus, icon, onCallBack, null);
             } catch (Exception) {
             }
         }

@@ -201,9 +201,9 @@ namespace ObdaVia.ViewModel
         {
             if (!Registering && Nickname != null && Nickname.Length > 0)
             {
-                Service registerWithPhoneNum = TM.Default.RemoteServices["register_username"];
+                Service service = TM.Default.RemoteServices["register_username"];
                 string pin = TM.Default.Settings.Get("pin");
-                Uri u = new Uri(registerWithPhoneNum.Value +
+                Uri requestUri = new Uri(service.Value +
                     "?DEVICEID=" + TM.Default.DeviceId +
                     "&USERNAME=" + Uri.EscapeDataString(Nickname) +
                     "&BUNDLEID=" + TM.Default.BundleId +
@@ -214,7 +214,7 @@ namespace ObdaVia.ViewModel
                 {
                     // Set before the request so a fast reply cannot find it still false.
                     Registering = true;
-                    TM.Default.BeginWebRequest(u, this, true, AppResources.ProgressRegistering);
+                    TM.Default.BeginWebRequest(requestUri, this, true, AppResources.ProgressRegistering);
                     RaisePropertyChanged("RegisterIsEnable");
                 }
                 catch (Exception e)

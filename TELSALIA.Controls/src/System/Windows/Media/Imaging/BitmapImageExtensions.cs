@@ -9,7 +9,7 @@ namespace System.Windows.Media.Imaging
         /// Raised on the UI thread each time a LoadAsync ends, with the image as sender. NewValue is
         /// the loaded uri, or null for a stream or a failed load.
         /// </summary>
-        public static event EventHandler<RoutedPropertyChangedEventArgs<Uri>> LoadAsynCompleted;
+        public static event EventHandler<RoutedPropertyChangedEventArgs<Uri>> LoadAsyncCompleted;
 
         /// <summary>
         /// Loads the image from a web uri in the background, or from a resource or file uri.
@@ -74,7 +74,7 @@ namespace System.Windows.Media.Imaging
 
         static void RaiseCompleted(BitmapImage image, Uri uri)
         {
-            var handler = LoadAsynCompleted;
+            var handler = LoadAsyncCompleted;
             if (handler != null)
                 handler(image, new RoutedPropertyChangedEventArgs<Uri>(null, uri));
         }
